@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using BepInEx.Configuration;
+using Jotunn.Configs;
 using PigRiding.Core;
 using UnityEngine;
 

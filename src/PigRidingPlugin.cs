@@ -69,7 +69,7 @@ namespace PigRiding
             // PatchAll also finds the private nested patch classes inside Items, such as
             // IconPerQuality and TackTooltip.
             _harmony.PatchAll(typeof(PigRidingPlugin).Assembly);
-            Patches.PatchSoftDependencies(_harmony);
+            Gameplay.Patches.PatchSoftDependencies(_harmony);
 
             SelfTest.TryStart(gameObject);
         }

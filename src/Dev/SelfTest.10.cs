@@ -4,9 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using UnityEngine;
 using PigRiding.Core;
-using PigRiding.Animation;
 using PigRiding.Gameplay;
-using PigRiding.Skill;
 using PigRiding.Visual;
 
 namespace PigRiding.Dev
@@ -50,7 +48,7 @@ namespace PigRiding.Dev
 
             from = boarborn.transform.position;
             t0 = Time.time;
-            while (Time.time - t0 < 3f) { Ride(rider, Vector3.forward, shift: true); yield return new WaitForFixedUpdate(); }
+            while (Time.time - t0 < 3f) { Ride(rider, Vector3.forward, run: true); yield return new WaitForFixedUpdate(); }
             var ran = Utils.DistanceXZ(from, boarborn.transform.position);
             var runStamina = boarborn.Saddle.GetStamina();
             _report.Add($"ride: walked {trotted:0.0} m, ran {ran:0.0} m in 3 s each, stamina {walkStamina:0.0} → {runStamina:0.0}");
@@ -214,7 +212,7 @@ namespace PigRiding.Dev
             while (Time.time - t0 < 3f)
             {
                 rider.SetLookDir(direction);
-                Ride(rider, Vector3.forward, shift: true);
+                Ride(rider, Vector3.forward, run: true);
                 yield return new WaitForFixedUpdate();
                 // The first 1.5 s are skipped so the acceleration phase does not count toward the
                 // top speed.
@@ -300,7 +298,7 @@ namespace PigRiding.Dev
                 var patches = Harmony.GetPatchInfo(AccessTools.Method(mountAttack, "Update"));
                 // The prefix must come from this mod's Harmony id, not from any other patch on
                 // Update.
-                Check(patches != null && patches.Prefixes.Any(x => x.owner == "modder.pigriding"),
+                Check(patches != null && patches.Prefixes.Any(x => x.owner == PigRidingPlugin.PluginGuid),
                     "Better Riding's mount attack is skipped on boars");
             }
             else

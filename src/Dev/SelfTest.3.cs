@@ -5,7 +5,6 @@ using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using PigRiding.Compat;
 using PigRiding.Core;
 using PigRiding.Gameplay;
 using UnityEngine;

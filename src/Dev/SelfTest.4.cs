@@ -144,7 +144,7 @@ namespace PigRiding.Dev
             // cheapest first: the parts that just reach ★5 are used,
             // the rest is kept
             List<string> left = inv.GetAllItems()
-                .Where(i => Items.KindOf(i) != TackKind.Unknown && Items.KindOf(i) != TackKind.LightWarHarness)
+                .Where(i => Items.KindOf(i) != TackKind.None && Items.KindOf(i) != TackKind.LightWarHarness)
                 .Select(i => Items.KindOf(i) + "q" + i.m_quality).OrderBy(s => s).ToList();
             _report.Add("left after binding: " + string.Join(" ", left));
             // Expected leftovers: the ★5 saddle, the ★6 barding and the ★5 bags were used, while

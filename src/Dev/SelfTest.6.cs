@@ -10,7 +10,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace PigRiding.Dev
 {
@@ -269,5 +268,11 @@ namespace PigRiding.Dev
 
         /// <summary>Damage seen during a test: who took it, who dealt it, the damage and the push.</summary>
         private static readonly List<(Character Absorber, Character Attacker, float Locus, float Push)> Hits = new List<(Character Absorber, Character Attacker, float Locus, float Push)>();
+
+        /// <summary>The largest damage among the hits the filter picks, 0 when there are none.</summary>
+        private static float MaxHit(Func<(Character Absorber, Character Attacker, float Locus, float Push), bool> pick)
+        {
+            return Hits.Where(pick).Select(h => h.Locus).DefaultIfEmpty(0f).Max();
+        }
     }
 }

@@ -1,8 +1,6 @@
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using PigRiding.Core;
-using PigRiding.Integration;
-using PigRiding.Ride;
 using UnityEngine;
 
 namespace PigRiding.Gameplay

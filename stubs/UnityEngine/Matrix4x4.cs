@@ -1,0 +1,154 @@
+// Stand-in for Unity's Matrix4x4 (UnityEngine): column vectors, m<row><column>.
+using System;
+using System.Text;
+
+namespace UnityEngine
+{
+    public partial struct Matrix4x4 : IEquatable<Matrix4x4>
+    {
+        public float m00, m10, m20, m30;
+        public float m01, m11, m21, m31;
+        public float m02, m12, m22, m32;
+        public float m03, m13, m23, m33;
+
+        public Matrix4x4(Vector4 column0, Vector4 column1, Vector4 column2, Vector4 column3)
+        {
+            m00 = column0.x; m10 = column0.y; m20 = column0.z; m30 = column0.w;
+            m01 = column1.x; m11 = column1.y; m21 = column1.z; m31 = column1.w;
+            m02 = column2.x; m12 = column2.y; m22 = column2.z; m32 = column2.w;
+            m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
+        }
+
+        public float this[int row, int column]
+        {
+            get => this[row + column * 4];
+            set => this[row + column * 4] = value;
+        }
+
+        public float this[int index]
+        {
+            get
+            {
+                switch (index)
+                {
+                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
+                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
+                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
+                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+            set
+            {
+                switch (index)
+                {
+                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
+                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
+                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
+                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
+                }
+            }
+        }
+
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+        public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
+
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            Vector3 c0 = q * new Vector3(s.x, 0f, 0f), c1 = q * new Vector3(0f, s.y, 0f), c2 = q * new Vector3(0f, 0f, s.z);
+            return new Matrix4x4(c0, c1, c2, new Vector4(pos.x, pos.y, pos.z, 1f));
+        }
+
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                var r = new Matrix4x4();
+                for (int i = 0; i < 16; i++) r[i % 4, i / 4] = this[i / 4, i % 4];
+                return r;
+            }
+        }
+
+        public float determinant
+        {
+            get
+            {
+                Cofactors(out double det);
+                return (float)det;
+            }
+        }
+
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                double[] c = Cofactors(out double det);
+                var r = new Matrix4x4();
+                if (Math.Abs(det) < 1e-30) return r;
+                for (int i = 0; i < 16; i++) r[i / 4, i % 4] = (float)(c[(i % 4) * 4 + i / 4] / det);
+                return r;
+            }
+        }
+
+        // The cofactor of each element (c[row * 4 + column]) and the determinant, in double.
+        private double[] Cofactors(out double det)
+        {
+            var c = new double[16];
+            var m = new double[9];
+            for (int i = 0; i < 4; i++)
+            {
+                for (int j = 0; j < 4; j++)
+                {
+                    int k = 0;
+                    for (int r = 0; r < 4; r++)
+                        for (int s = 0; s < 4; s++)
+                            if (r != i && s != j) m[k++] = this[r, s];
+                    double d3 = m[0] * (m[4] * m[8] - m[5] * m[7]) - m[1] * (m[3] * m[8] - m[5] * m[6]) + m[2] * (m[3] * m[7] - m[4] * m[6]);
+                    c[i * 4 + j] = ((i + j) % 2 == 0 ? 1.0 : -1.0) * d3;
+                }
+            }
+            det = m00 * c[0] + m01 * c[1] + m02 * c[2] + m03 * c[3];
+            return c;
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p)
+        {
+            return new Vector3(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        }
+
+        public Vector3 MultiplyVector(Vector3 v)
+        {
+            return new Vector3(m00 * v.x + m01 * v.y + m02 * v.z, m10 * v.x + m11 * v.y + m12 * v.z, m20 * v.x + m21 * v.y + m22 * v.z);
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var r = new Matrix4x4();
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
+            return r;
+        }
+
+        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.Equals(b);
+        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !a.Equals(b);
+
+        public bool Equals(Matrix4x4 other)
+        {
+            for (int i = 0; i < 16; i++)
+                if (!this[i].Equals(other[i])) return false;
+            return true;
+        }
+
+        public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
+        public override int GetHashCode() => m00.GetHashCode() ^ m11.GetHashCode() << 2 ^ m22.GetHashCode() >> 2 ^ m03.GetHashCode() ^ m13.GetHashCode() ^ m23.GetHashCode();
+
+        public override string ToString()
+        {
+            var sb = new StringBuilder();
+            for (int i = 0; i < 4; i++) sb.AppendFormat(System.Globalization.CultureInfo.InvariantCulture, "{0:F5}\t{1:F5}\t{2:F5}\t{3:F5}\n", this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
+            return sb.ToString();
+        }
+    }
+}
