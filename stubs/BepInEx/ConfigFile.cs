@@ -51,6 +51,9 @@ namespace BepInEx.Configuration
             return entry;
         }
 
+        /// <summary>The bound entry under section and key (the start's `set` command uses it).</summary>
+        public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
+
         public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
         {
             _entries.TryGetValue(new ConfigDefinition(section, key), out var found);

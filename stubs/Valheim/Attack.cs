@@ -18,8 +18,6 @@ public partial class Attack
     public int m_attackRandomAnimations;
     public float m_attackStamina = 20f;
     public float m_speedFactor = 0.2f;
-    public float m_damageMultiplier = 1f;
-    public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
     public float m_attackRange = 1.5f;
     public float m_attackHeight = 0.6f;
@@ -49,7 +47,7 @@ public partial class Attack
         m_time = 0f;
         m_hitDone = false;
         if (zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) zanim.SetTrigger(m_attackAnimation);
-        m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
+        m_startEffect.Create(character.transform.position, character.transform.rotation);
         return true;
     }
 
@@ -86,13 +84,12 @@ public partial class Attack
             var hit = new HitData
             {
                 m_damage = m_weapon.GetDamage(),
-                m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier,
+                m_pushForce = m_weapon.m_shared.m_attackForce,
                 m_staggerMultiplier = m_staggerMultiplier,
                 m_point = centre,
                 m_dir = flat.sqrMagnitude > 1e-4f ? flat.normalized : forward,
             };
             hit.SetAttacker(m_character);
-            hit.m_damage.Modify(m_damageMultiplier);
             hit.m_damage.Modify(LevelDamageFactor());
             c.Damage(hit);
         }

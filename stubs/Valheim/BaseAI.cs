@@ -10,9 +10,9 @@ public partial class BaseAI : MonoBehaviour
     public float m_randomMoveInterval = 5f;
     public float m_randomMoveRange = 4f;
 
-    public ZNetView m_nview;
-    public Character m_character;
-    public Vector3 m_spawnPoint;
+    protected ZNetView m_nview;
+    protected Character m_character;
+    protected Vector3 m_spawnPoint;
 
     private bool m_alerted;
     private float m_randomMoveTimer;

@@ -16,7 +16,6 @@ public partial class Character : MonoBehaviour, Hoverable
 
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
-    public bool m_tamed;
     public Transform m_eye;
     public float m_walkSpeed = 5f;
     public float m_speed = 10f;
@@ -28,22 +27,18 @@ public partial class Character : MonoBehaviour, Hoverable
     public float m_jumpForceForward;
     public float m_jumpForceTiredFactor = 0.7f;
     public float m_jumpStaminaUsage = 10f;
-    public float m_airControl = 0.1f;
     public bool m_canSwim = true;
     public float m_swimDepth = 2f;
     public float m_swimSpeed = 2f;
     public float m_health = 10f;
-    public float m_staggerDamageFactor;
     public HitData.DamageModifiers m_damageModifiers;
 
     public Action m_onDeath;
-    public Action<int> m_onLevelSet;
-    public Action<float, Character> m_onDamaged;
 
     [NonSerialized] public ZNetView m_nview;
     [NonSerialized] public Rigidbody m_body;
     [NonSerialized] public ZSyncAnimation m_zanim;
-    [NonSerialized] public CapsuleCollider m_collider;
+    protected CapsuleCollider m_collider;
     protected BaseAI m_baseAI;
     protected SEMan m_seman;
 
@@ -62,9 +57,11 @@ public partial class Character : MonoBehaviour, Hoverable
     protected bool m_running;
     protected bool m_groundContact;
     protected bool m_dead;
+    private bool m_tamed;
     private Vector3 m_pushForce = Vector3.zero;
-    private float m_staggerDamage;
-    private float m_staggerTimer;
+
+    // How much of a wanted change of speed the body gets while in the air.
+    private const float AirControl = 0.1f;
 
     public static List<Character> GetAllCharacters() => s_characters;
 
@@ -114,8 +111,6 @@ public partial class Character : MonoBehaviour, Hoverable
         zdo.Set(ZDOVars.s_health, Mathf.Max(0f, health));
     }
 
-    public float GetHealthPercentage() => GetHealth() / GetMaxHealth();
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxHealth()
     {
@@ -138,12 +133,6 @@ public partial class Character : MonoBehaviour, Hoverable
         SetMaxHealth(m_health * m_level);
     }
 
-    public void Heal(float hp)
-    {
-        if (hp <= 0f || IsDead()) return;
-        SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth()));
-    }
-
     // ---- level and taming ----
 
     public int GetLevel() => m_level;
@@ -154,7 +143,6 @@ public partial class Character : MonoBehaviour, Hoverable
         m_level = level;
         if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_level, level);
         SetupMaxHealth();
-        m_onLevelSet?.Invoke(m_level);
     }
 
     public bool IsTamed()
@@ -195,10 +183,7 @@ public partial class Character : MonoBehaviour, Hoverable
         if (IsPlayer() && attacker != null && attacker.IsPlayer()) return;
         hit.ApplyResistance(GetDamageModifiers(), out _);
         m_lastHit = hit;
-        float damage = hit.GetTotalDamage();
-        SetHealth(GetHealth() - damage);
-        m_onDamaged?.Invoke(damage, attacker);
-        AddStaggerDamage(damage * hit.m_staggerMultiplier);
+        SetHealth(GetHealth() - hit.GetTotalDamage());
         ApplyPushback(hit);
         CheckDeath();
     }
@@ -239,18 +224,8 @@ public partial class Character : MonoBehaviour, Hoverable
         if (push.magnitude > m_pushForce.magnitude) m_pushForce = push;
     }
 
-    // Enough damage in a short while staggers a creature for a second.
-    private void AddStaggerDamage(float damage)
-    {
-        if (m_staggerDamageFactor <= 0f) return;
-        m_staggerDamage += damage;
-        if (m_staggerDamage < m_staggerDamageFactor * GetMaxHealth()) return;
-        m_staggerDamage = 0f;
-        m_staggerTimer = 1f;
-        m_currentVel = Vector3.zero;
-    }
-
-    public bool IsStaggering() => m_staggerTimer > 0f;
+    // No stagger animation is played, so nothing is ever staggering.
+    public bool IsStaggering() => false;
 
     // ---- what the character is and where ----
 
@@ -294,8 +269,6 @@ public partial class Character : MonoBehaviour, Hoverable
         m_moveDir = dir.magnitude > 1f ? dir.normalized : dir;
     }
 
-    public Vector3 GetMoveDir() => m_moveDir;
-
     public void SetRun(bool run)
     {
         m_run = run;
@@ -305,8 +278,6 @@ public partial class Character : MonoBehaviour, Hoverable
     {
         m_walk = walk;
     }
-
-    public bool GetWalk() => m_walk;
 
     public bool IsRunning() => m_running;
 
@@ -349,8 +320,6 @@ public partial class Character : MonoBehaviour, Hoverable
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
         float dt = Time.fixedDeltaTime;
-        if (m_staggerTimer > 0f) m_staggerTimer -= dt;
-        m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetMaxHealth() * 0.1f * dt);
         m_pushForce = Vector3.MoveTowards(m_pushForce, Vector3.zero, 100f * dt);
         UpdateGroundContact();
         UpdateGroundTilt(dt);
@@ -421,8 +390,11 @@ public partial class Character : MonoBehaviour, Hoverable
 
         Vector3 vel = m_body.linearVelocity;
         Vector3 change = m_currentVel + m_pushForce - vel;
-        change.y = IsOnGround() ? Mathf.Max(0f, change.y) : 0f;
-        if (!IsOnGround()) change *= m_airControl;
+        if (!IsOnGround())
+        {
+            change.y = 0f;
+            change *= AirControl;
+        }
         m_body.linearVelocity = vel + change;
 
         if (moveDir.magnitude > 0.1f || InAttack()) UpdateRotation(m_running ? m_runTurnSpeed : m_turnSpeed, dt);
@@ -436,11 +408,10 @@ public partial class Character : MonoBehaviour, Hoverable
         if (look.sqrMagnitude < 1e-6f) return;
         Quaternion to = Quaternion.LookRotation(look.normalized);
         transform.rotation = Quaternion.RotateTowards(transform.rotation, to, turnSpeed * dt);
-        m_body.rotation = transform.rotation;
     }
 
     // Up and forward from the ground; a forced jump (a leap) needs no ground.
-    public virtual void Jump(bool force = false)
+    public void Jump(bool force = false)
     {
         if (m_body == null || IsDead()) return;
         if (!force && (!IsOnGround() || InAttack() || IsStaggering())) return;

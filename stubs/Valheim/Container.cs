@@ -1,4 +1,4 @@
-// Stand-in for the game's Container (Valheim): a chest's inventory, kept in its ZDO, opened through the owner.
+// Stand-in for the game's Container (Valheim): a chest's inventory, kept in its ZDO's "items", opened through the owner.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -8,12 +8,12 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
-    /// <summary>The object whose ZDO holds the contents, when it is not this one's own.</summary>
+    // The object whose ZDO holds the contents, when it is not this one.
     public ZNetView m_rootObjectOverride;
     public EffectList m_openEffects = new EffectList();
     public EffectList m_closeEffects = new EffectList();
     public bool m_inUse;
-    /// <summary>The ZDO revision the contents were last read at or written at.</summary>
+    // The ZDO revision the contents were last read or written at.
     public uint m_lastRevision = uint.MaxValue;
 
     private ZNetView m_nview;
@@ -34,7 +34,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     private void Update()
     {
-        // Contents written elsewhere are read in while nobody has the container open here.
+        // Contents written elsewhere are read in while nobody has it open here.
         if (m_inUse || m_nview == null || !m_nview.IsValid()) return;
         var zdo = m_nview.GetZDO();
         if (zdo.DataRevision == m_lastRevision) return;
@@ -61,7 +61,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverName() => m_name;
 
-    /// <summary>Asks the owner to open the container for this player.</summary>
+    // Asks the owner to open it for this player.
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_nview == null || !m_nview.IsValid() || !(character is Player player)) return false;
@@ -71,18 +71,14 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    /// <summary>The owner's answer to a request to open: refused while someone has it open.</summary>
+    // The owner's answer: refused while someone has it open.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_RequestOpen(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
-        if (IsInUse())
-        {
-            m_nview.InvokeRPC(uid, "OpenRespons", false);
-            return;
-        }
-        m_nview.GetZDO().SetOwner(uid);
-        m_nview.InvokeRPC(uid, "OpenRespons", true);
+        bool free = !IsInUse();
+        if (free) m_nview.GetZDO().SetOwner(uid);
+        m_nview.InvokeRPC(uid, "OpenRespons", free);
     }
 
     private void RPC_OpenRespons(long uid, bool granted)
@@ -99,31 +95,28 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     private void OnContainerChanged()
     {
-        if (m_loading || m_nview == null || !m_nview.IsOwner()) return;
-        Save();
+        if (!m_loading && m_nview != null && m_nview.IsOwner()) Save();
     }
 
-    /// <summary>Writes the contents into the ZDO's "items" string.</summary>
+    // The contents into the ZDO's "items" string.
     public void Save()
     {
         var pkg = new ZPackage();
         m_inventory.Save(pkg);
         var zdo = m_nview.GetZDO();
-        m_lastData = pkg.GetBase64();
-        zdo.Set(ZDOVars.s_items, m_lastData);
+        zdo.Set(ZDOVars.s_items, m_lastData = pkg.GetBase64());
         m_lastRevision = zdo.DataRevision;
     }
 
-    /// <summary>Reads the contents from the ZDO when it has changed since they were last read or written.</summary>
+    // The contents from the ZDO, when it has changed since they were last read or written.
     public void Load()
     {
         var zdo = m_nview.GetZDO();
         if (zdo.DataRevision == m_lastRevision) return;
         m_lastRevision = zdo.DataRevision;
-        var data = zdo.GetString(ZDOVars.s_items, "");
-        m_lastData = data;
+        m_lastData = zdo.GetString(ZDOVars.s_items, "");
         m_loading = true;
-        if (data.Length > 0) m_inventory.Load(new ZPackage(data));
+        if (m_lastData.Length > 0) m_inventory.Load(new ZPackage(m_lastData));
         else m_inventory.RemoveAll();
         m_loading = false;
     }

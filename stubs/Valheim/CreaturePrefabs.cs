@@ -67,7 +67,7 @@ public static partial class CreaturePrefabs
         var lox = Creature(holder.transform, "Lox", true, "$enemy_lox", 1000f, Character.Faction.PlainsMonsters, 2.2f);
         var neck = Creature(holder.transform, "Neck", false, "$enemy_neck", 5f, Character.Faction.ForestMonsters, 0.55f);
 
-        // The boar: a tusk gore, quick on its feet, eats berries and roots, breeds piglets.
+        // The boar: a tusk gore, quick on its feet, eats berries and mushrooms, breeds piglets.
         var c = boar.GetComponent<Humanoid>();
         c.m_defaultItems = new[] { tusk };
         Speeds(c, 3f, 3f, 8f);
@@ -76,7 +76,7 @@ public static partial class CreaturePrefabs
         levels.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.1f });
         levels.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.2f });
         var food = new List<ItemDrop>();
-        foreach (var name in new[] { "Raspberry", "Blueberries", "Carrot", "Turnip", "Mushroom" })
+        foreach (var name in new[] { "Raspberry", "Blueberries", "Mushroom" })
             if (Item(name) != null) food.Add(Item(name).GetComponent<ItemDrop>());
         Tame(boar, food, 600f, 1800f);
         var breed = boar.AddComponent<Procreation>();
@@ -96,10 +96,7 @@ public static partial class CreaturePrefabs
         // The lox: big, slow to tame, carries its own saddle.
         Speeds(lox.GetComponent<Character>(), 2f, 1.5f, 6f);
         lox.GetComponent<Humanoid>().m_defaultItems = new GameObject[0];
-        var loxFood = new List<ItemDrop>();
-        foreach (var name in new[] { "Cloudberry", "Barley", "Flax" })
-            if (Item(name) != null) loxFood.Add(Item(name).GetComponent<ItemDrop>());
-        var loxTame = Tame(lox, loxFood, 600f, 3000f);
+        var loxTame = Tame(lox, new List<ItemDrop>(), 600f, 3000f);
         var saddleGo = new GameObject("Saddle");
         saddleGo.transform.SetParent(lox.transform, false);
         var seat = new GameObject("attachpoint").transform;

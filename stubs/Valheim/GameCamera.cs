@@ -5,8 +5,6 @@ using UnityEngine;
 public partial class GameCamera : MonoBehaviour
 {
     public float m_distance = 4f;
-    public float m_minDistance = 1f;
-    public float m_maxDistance = 6f;
     public float m_smoothness = 0.1f;
     public Vector3 m_3rdOffset = Vector3.zero;
     public Vector3 m_fpsOffset = Vector3.zero;

@@ -15,15 +15,9 @@ public partial class HitData
         public float m_blunt;
         public float m_slash;
         public float m_pierce;
-        public float m_chop;
-        public float m_pickaxe;
         public float m_fire;
         public float m_frost;
-        public float m_lightning;
         public float m_poison;
-        public float m_spirit;
-
-        public DamageTypes Clone() => this;
 
         public void Add(DamageTypes other, int multiplier = 1)
         {
@@ -31,13 +25,9 @@ public partial class HitData
             m_blunt += other.m_blunt * multiplier;
             m_slash += other.m_slash * multiplier;
             m_pierce += other.m_pierce * multiplier;
-            m_chop += other.m_chop * multiplier;
-            m_pickaxe += other.m_pickaxe * multiplier;
             m_fire += other.m_fire * multiplier;
             m_frost += other.m_frost * multiplier;
-            m_lightning += other.m_lightning * multiplier;
             m_poison += other.m_poison * multiplier;
-            m_spirit += other.m_spirit * multiplier;
         }
 
         public void Modify(float multiplier)
@@ -46,39 +36,23 @@ public partial class HitData
             m_blunt *= multiplier;
             m_slash *= multiplier;
             m_pierce *= multiplier;
-            m_chop *= multiplier;
-            m_pickaxe *= multiplier;
             m_fire *= multiplier;
             m_frost *= multiplier;
-            m_lightning *= multiplier;
             m_poison *= multiplier;
-            m_spirit *= multiplier;
         }
 
-        // What hurts a character (chop and pickaxe only hurt trees and rocks).
         public float GetTotalDamage()
         {
-            return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_lightning + m_poison + m_spirit;
+            return m_damage + m_blunt + m_slash + m_pierce + m_fire + m_frost + m_poison;
         }
 
-        // Armour takes d*d/(4*ac) off a hit at or under twice the armour, d - ac above it,
-        // spread over the damage types in proportion.
+        // Armour: a hit at or under twice the armour does d*d/(4*ac), above it d - ac, spread over
+        // the damage types in proportion.
         public void ApplyArmor(float ac)
         {
-            if (ac <= 0f) return;
             float total = GetTotalDamage();
-            if (total <= 0f) return;
-            float left = ac < total / 2f ? total - ac : Mathf.Clamp01(total / (ac * 4f)) * total;
-            float f = left / total;
-            m_damage *= f;
-            m_blunt *= f;
-            m_slash *= f;
-            m_pierce *= f;
-            m_fire *= f;
-            m_frost *= f;
-            m_lightning *= f;
-            m_poison *= f;
-            m_spirit *= f;
+            if (ac <= 0f || total <= 0f) return;
+            Modify((ac < total / 2f ? total - ac : total * total / (ac * 4f)) / total);
         }
     }
 
@@ -87,13 +61,9 @@ public partial class HitData
         public DamageModifier m_blunt;
         public DamageModifier m_slash;
         public DamageModifier m_pierce;
-        public DamageModifier m_chop;
-        public DamageModifier m_pickaxe;
         public DamageModifier m_fire;
         public DamageModifier m_frost;
-        public DamageModifier m_lightning;
         public DamageModifier m_poison;
-        public DamageModifier m_spirit;
 
         public DamageModifiers Clone() => this;
     }
@@ -125,11 +95,6 @@ public partial class HitData
         m_damage.ApplyArmor(ac);
     }
 
-    public void ApplyModifier(float multiplier)
-    {
-        m_damage.Modify(multiplier);
-    }
-
     // Each damage type is scaled by the target's modifier for it; the modifier of the largest
     // damage type is reported back.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -140,13 +105,9 @@ public partial class HitData
         Apply(ref m_damage.m_blunt, modifiers.m_blunt, ref significantModifier, ref largest);
         Apply(ref m_damage.m_slash, modifiers.m_slash, ref significantModifier, ref largest);
         Apply(ref m_damage.m_pierce, modifiers.m_pierce, ref significantModifier, ref largest);
-        Apply(ref m_damage.m_chop, modifiers.m_chop, ref significantModifier, ref largest);
-        Apply(ref m_damage.m_pickaxe, modifiers.m_pickaxe, ref significantModifier, ref largest);
         Apply(ref m_damage.m_fire, modifiers.m_fire, ref significantModifier, ref largest);
         Apply(ref m_damage.m_frost, modifiers.m_frost, ref significantModifier, ref largest);
-        Apply(ref m_damage.m_lightning, modifiers.m_lightning, ref significantModifier, ref largest);
         Apply(ref m_damage.m_poison, modifiers.m_poison, ref significantModifier, ref largest);
-        Apply(ref m_damage.m_spirit, modifiers.m_spirit, ref significantModifier, ref largest);
     }
 
     private static void Apply(ref float damage, DamageModifier mod, ref DamageModifier significant, ref float largest)
@@ -159,7 +120,7 @@ public partial class HitData
         damage *= Factor(mod);
     }
 
-    public static float Factor(DamageModifier mod)
+    private static float Factor(DamageModifier mod)
     {
         switch (mod)
         {

@@ -1,5 +1,6 @@
 // Stand-in for the game's Localization, MessageHud, ZInput, Terminal/Chat/Console, Menu and TextInput (Valheim).
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Jotunn.Managers;
 using UnityEngine;
@@ -10,127 +11,133 @@ public partial class Localization
     private static readonly Regex Token = new Regex(@"\$([A-Za-z0-9_]+)");
     private string m_language = "English";
 
-    /// <summary>Made on first use, as the game does, in English.</summary>
+    // Made on first use, in English, as the game does.
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
     public string GetSelectedLanguage() => m_language;
 
-    /// <summary>Switches the language: "English" or "German".</summary>
+    // "English" or "German".
     public void SetLanguage(string language) => m_language = language;
 
-    /// <summary>Replaces every "$token" in the text with its translation in the current language.</summary>
-    public string Localize(string text)
-    {
-        if (string.IsNullOrEmpty(text)) return text;
-        return Token.Replace(text, m => Translate(m.Groups[1].Value));
-    }
+    // Every "$token" in the text, translated.
+    public string Localize(string text) => string.IsNullOrEmpty(text) ? text : Token.Replace(text, m => Translate(m.Groups[1].Value));
 
-    /// <summary>
-    /// One token, without "$": a key binding for "KEY_" tokens, else the mods' translations (Jotunn) in the
-    /// current language, then the game's own, then English, and at last the token itself.
-    /// </summary>
+    // A "KEY_" token is a key binding; else the mods' words (Jotunn) in the current language, the game's own,
+    // then English; at last the token itself.
     public string Translate(string word)
     {
         if (word.StartsWith("KEY_")) return ZInput.GetBoundKeyString(word.Substring(4));
-        var jotunn = LocalizationManager.Instance;
-        if (jotunn.TryTranslate(m_language, word, out var text)) return text;
+        var mods = LocalizationManager.Instance;
+        if (mods.TryTranslate(m_language, word, out var text)) return text;
         if (Words.TryGetValue(word, out var pair) && m_language == "German") return pair[1];
-        if (jotunn.TryTranslate("English", word, out text)) return text;
+        if (mods.TryTranslate("English", word, out text)) return text;
         return pair != null ? pair[0] : word;
     }
 
-    // The game's own words the stand-in shows: English, German.
-    private static readonly Dictionary<string, string[]> Words = new Dictionary<string, string[]>
+    // The game's own words the stand-in shows, one a line: token = English | German.
+    private static readonly Dictionary<string, string[]> Words = Table(@"
+item_deerhide = Deer hide | Hirschleder
+item_leatherscraps = Leather scraps | Lederreste
+item_wood = Wood | Holz
+item_stone = Stone | Stein
+item_resin = Resin | Harz
+item_flint = Flint | Feuerstein
+item_trollhide = Troll hide | Trollhaut
+item_bronze = Bronze | Bronze
+item_iron = Iron | Eisen
+item_chain = Chain | Kette
+item_wolfpelt = Wolf pelt | Wolfsfell
+item_silver = Silver | Silber
+item_loxpelt = Lox pelt | Loxfell
+item_linenthread = Linen thread | Leinenfaden
+item_blackmetal = Black metal | Schwarzmetall
+item_scalehide = Scale hide | Schuppenhaut
+item_carapace = Carapace | Panzerplatte
+item_jute_blue = Blue jute | Blaue Jute
+item_eitr = Eitr | Eitr
+item_yggdrasilwood = Yggdrasil wood | Yggdrasilholz
+item_askhide = Asksvin hide | Asksvinhaut
+item_flametal = Flametal | Flammenmetall
+item_morgensinew = Morgen sinew | Morgensehne
+item_charredbone = Charred bone | Verkohlter Knochen
+item_boar_meat = Boar meat | Eberfleisch
+item_blueberries = Blueberries | Blaubeeren
+item_mushroomcommon = Mushroom | Pilz
+item_raspberries = Raspberries | Himbeeren
+item_trophy_boar = Boar trophy | Ebertrophäe
+item_saddle_lox = Lox saddle | Loxsattel
+item_quality = Quality | Qualität
+item_weight = Weight | Gewicht
+item_crafter = Crafted by | Hergestellt von
+piece_workbench = Workbench | Werkbank
+piece_forge = Forge | Schmiede
+piece_artisanstation = Artisan table | Handwerkstisch
+piece_blackforge = Black forge | Schwarzschmiede
+piece_workbench_ext = Chopping block | Hackklotz
+piece_forge_ext = Forge bellows | Schmiedeblasebalg
+piece_blackforge_ext = Black forge cooler | Schwarzschmiedekühler
+piece_chestwood = Chest | Truhe
+piece_use = Use | Benutzen
+piece_container_open = Open | Öffnen
+piece_container_empty = Empty | Leer
+biome_meadows = Meadows | Wiesen
+biome_blackforest = Black Forest | Schwarzwald
+biome_swamp = Swamp | Sumpf
+biome_mountain = Mountain | Berge
+biome_plains = Plains | Ebenen
+biome_mistlands = Mistlands | Nebelland
+biome_ashlands = Ashlands | Aschland
+enemy_boar = Boar | Eber
+enemy_boarpiggy = Piggy | Ferkel
+enemy_lox = Lox | Lox
+enemy_neck = Neck | Neck
+hud_pet = Pet | Streicheln
+hud_tame = Tame | Zahm
+hud_tamedone = is now tame | ist jetzt zahm
+hud_tamelove = loves you | mag dich
+hud_tamestay = stays | bleibt
+hud_tamefollow = follows | folgt
+hud_saddle_already = already has a saddle | hat schon einen Sattel
+hud_wild = Wild | Wild
+hud_tameing = Taming | Zähmung
+hud_tameinprogress = Taming | Wird gezähmt
+hud_tamehappy = Happy | Zufrieden
+hud_tamehungry = Hungry | Hungrig
+hud_tamefrightened = Frightened | Verängstigt
+hud_ride = Ride | Reiten
+hud_saddle = Saddle | Sattel
+hud_saddle_remove = Remove saddle | Sattel abnehmen
+piece_toofar = Too far | Zu weit weg
+hud_saddle_ready = is saddled | ist gesattelt
+msg_inuse = In use | Wird benutzt
+inventory_pickup = Pick up | Aufheben
+inventory_full = Inventory full | Inventar voll
+msg_crafted = Crafted | Hergestellt
+msg_upgraded = Upgraded | Verbessert
+msg_added = Added | Erhalten");
+
+    private static Dictionary<string, string[]> Table(string text)
     {
-        ["item_deerhide"] = new[] { "Deer hide", "Hirschleder" },
-        ["item_leatherscraps"] = new[] { "Leather scraps", "Lederreste" },
-        ["item_wood"] = new[] { "Wood", "Holz" },
-        ["item_stone"] = new[] { "Stone", "Stein" },
-        ["item_resin"] = new[] { "Resin", "Harz" },
-        ["item_flint"] = new[] { "Flint", "Feuerstein" },
-        ["item_trollhide"] = new[] { "Troll hide", "Trollhaut" },
-        ["item_bronze"] = new[] { "Bronze", "Bronze" },
-        ["item_iron"] = new[] { "Iron", "Eisen" },
-        ["item_chain"] = new[] { "Chain", "Kette" },
-        ["item_wolfpelt"] = new[] { "Wolf pelt", "Wolfsfell" },
-        ["item_silver"] = new[] { "Silver", "Silber" },
-        ["item_loxpelt"] = new[] { "Lox pelt", "Loxfell" },
-        ["item_linenthread"] = new[] { "Linen thread", "Leinenfaden" },
-        ["item_blackmetal"] = new[] { "Black metal", "Schwarzmetall" },
-        ["item_scalehide"] = new[] { "Scale hide", "Schuppenhaut" },
-        ["item_carapace"] = new[] { "Carapace", "Panzerplatte" },
-        ["item_jute_blue"] = new[] { "Blue jute", "Blaue Jute" },
-        ["item_eitr"] = new[] { "Eitr", "Eitr" },
-        ["item_yggdrasilwood"] = new[] { "Yggdrasil wood", "Yggdrasilholz" },
-        ["item_askhide"] = new[] { "Asksvin hide", "Asksvinhaut" },
-        ["item_flametal"] = new[] { "Flametal", "Flammenmetall" },
-        ["item_morgensinew"] = new[] { "Morgen sinew", "Morgensehne" },
-        ["item_charredbone"] = new[] { "Charred bone", "Verkohlter Knochen" },
-        ["item_boar_meat"] = new[] { "Boar meat", "Eberfleisch" },
-        ["item_blueberries"] = new[] { "Blueberries", "Blaubeeren" },
-        ["item_mushroomcommon"] = new[] { "Mushroom", "Pilz" },
-        ["item_raspberries"] = new[] { "Raspberries", "Himbeeren" },
-        ["item_trophy_boar"] = new[] { "Boar trophy", "Ebertrophäe" },
-        ["item_saddle_lox"] = new[] { "Lox saddle", "Loxsattel" },
-        ["item_quality"] = new[] { "Quality", "Qualität" },
-        ["item_weight"] = new[] { "Weight", "Gewicht" },
-        ["item_crafter"] = new[] { "Crafted by", "Hergestellt von" },
-        ["piece_workbench"] = new[] { "Workbench", "Werkbank" },
-        ["piece_forge"] = new[] { "Forge", "Schmiede" },
-        ["piece_artisanstation"] = new[] { "Artisan table", "Handwerkstisch" },
-        ["piece_blackforge"] = new[] { "Black forge", "Schwarzschmiede" },
-        ["piece_workbench_ext"] = new[] { "Chopping block", "Hackklotz" },
-        ["piece_forge_ext"] = new[] { "Forge bellows", "Schmiedeblasebalg" },
-        ["piece_blackforge_ext"] = new[] { "Black forge cooler", "Schwarzschmiedekühler" },
-        ["piece_chestwood"] = new[] { "Chest", "Truhe" },
-        ["piece_use"] = new[] { "Use", "Benutzen" },
-        ["piece_container_open"] = new[] { "Open", "Öffnen" },
-        ["piece_container_empty"] = new[] { "Empty", "Leer" },
-        ["biome_meadows"] = new[] { "Meadows", "Wiesen" },
-        ["biome_blackforest"] = new[] { "Black Forest", "Schwarzwald" },
-        ["biome_swamp"] = new[] { "Swamp", "Sumpf" },
-        ["biome_mountain"] = new[] { "Mountain", "Berge" },
-        ["biome_plains"] = new[] { "Plains", "Ebenen" },
-        ["biome_mistlands"] = new[] { "Mistlands", "Nebelland" },
-        ["biome_ashlands"] = new[] { "Ashlands", "Aschland" },
-        ["enemy_boar"] = new[] { "Boar", "Eber" },
-        ["enemy_boarpiggy"] = new[] { "Piggy", "Ferkel" },
-        ["enemy_lox"] = new[] { "Lox", "Lox" },
-        ["enemy_neck"] = new[] { "Neck", "Neck" },
-        ["hud_pet"] = new[] { "Pet", "Streicheln" },
-        ["hud_tame"] = new[] { "Tame", "Zahm" },
-        ["hud_tamedone"] = new[] { "is now tame", "ist jetzt zahm" },
-        ["hud_tamelove"] = new[] { "loves you", "mag dich" },
-        ["hud_tamestay"] = new[] { "stays", "bleibt" },
-        ["hud_tamefollow"] = new[] { "follows", "folgt" },
-        ["hud_saddle_already"] = new[] { "already has a saddle", "hat schon einen Sattel" },
-        ["hud_saddle_ready"] = new[] { "is saddled", "ist gesattelt" },
-        ["msg_inuse"] = new[] { "In use", "Wird benutzt" },
-        ["inventory_pickup"] = new[] { "Pick up", "Aufheben" },
-        ["inventory_full"] = new[] { "Inventory full", "Inventar voll" },
-        ["msg_crafted"] = new[] { "Crafted", "Hergestellt" },
-        ["msg_upgraded"] = new[] { "Upgraded", "Verbessert" },
-        ["msg_added"] = new[] { "Added", "Erhalten" },
-    };
+        var words = new Dictionary<string, string[]>();
+        foreach (var line in text.Split('\n'))
+        {
+            int eq = line.IndexOf('=');
+            if (eq > 0) words[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Split('|').Select(w => w.Trim()).ToArray();
+        }
+        return words;
+    }
 }
 
 public partial class MessageHud : MonoBehaviour
 {
-    public enum MessageType
-    {
-        TopLeft = 1,
-        Center = 2
-    }
+    public enum MessageType { TopLeft = 1, Center = 2 }
 
-    /// <summary>Stand-in only: every message shown, localized, oldest first, for the start to print.</summary>
+    // Stand-in only: every message shown, localized, oldest first, for the start to print.
     public static readonly List<string> Log = new List<string>();
 
     public static MessageHud instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     private void OnDestroy()
     {
@@ -140,84 +147,54 @@ public partial class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
         text = Localization.instance.Localize(text);
-        if (amount > 1) text += " x" + amount;
-        Log.Add(text);
+        Log.Add(amount > 1 ? text + " x" + amount : text);
     }
 }
 
-/// <summary>
-/// The game's input layer over Unity's: keys and named buttons. Stand-in only: Press and Hold hand a key
-/// press on to Input's, so the player's keys reach the game on the next frame.
-/// </summary>
+// The game's keys and named buttons over Unity's Input. Stand-in only: Press and Hold hand a key to Input,
+// so it reaches the game on the next frame.
 public partial class ZInput
 {
     private static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
     {
-        ["Forward"] = KeyCode.W,
-        ["Backward"] = KeyCode.S,
-        ["Left"] = KeyCode.A,
-        ["Right"] = KeyCode.D,
-        ["Run"] = KeyCode.LeftShift,
-        ["Jump"] = KeyCode.Space,
-        ["Crouch"] = KeyCode.LeftControl,
-        ["Use"] = KeyCode.E,
-        ["AltPlace"] = KeyCode.LeftShift,
-        ["AltKeys"] = KeyCode.LeftControl,
-        ["Attack"] = KeyCode.Mouse0,
-        ["Block"] = KeyCode.Mouse1,
-        ["SecondaryAttack"] = KeyCode.Mouse2,
-        ["Inventory"] = KeyCode.Tab,
+        ["Forward"] = KeyCode.W, ["Backward"] = KeyCode.S, ["Left"] = KeyCode.A, ["Right"] = KeyCode.D,
+        ["Run"] = KeyCode.LeftShift, ["Jump"] = KeyCode.Space, ["Crouch"] = KeyCode.LeftControl,
+        ["Use"] = KeyCode.E, ["AltPlace"] = KeyCode.LeftShift, ["AltKeys"] = KeyCode.LeftControl,
+        ["Attack"] = KeyCode.Mouse0, ["Block"] = KeyCode.Mouse1, ["SecondaryAttack"] = KeyCode.Mouse2,
     };
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
-
     public static bool GetButtonDown(string name) => Buttons.TryGetValue(name, out var key) && Input.GetKeyDown(key);
-
     public static bool GetButton(string name) => Buttons.TryGetValue(name, out var key) && Input.GetKey(key);
-
     public static bool IsNonClassicFunctionality() => false;
 
-    /// <summary>The stand-in is played with keyboard and mouse.</summary>
+    // The stand-in is played with keyboard and mouse.
     public static bool IsGamepadActive() => false;
 
-    /// <summary>The key bound to a button, as the game shows it in "$KEY_" tokens.</summary>
+    // The key bound to a button, as "$KEY_" tokens show it.
     public static string GetBoundKeyString(string name) => Buttons.TryGetValue(name, out var key) ? key.ToString() : name;
 
-    /// <summary>Stand-in only: the key goes down on the next frame and counts as pressed for that frame alone.</summary>
+    // Stand-in only: the key (or button: "Attack", "Jump", "Use", ...) is down for the next frame alone.
     public static void Press(KeyCode key) => Input.PressKey(key);
+    public static void Press(string button) => Press(Buttons[button]);
 
-    /// <summary>Stand-in only: Press for a button name ("Attack", "SecondaryAttack", "Jump", "Use", ...).</summary>
-    public static void Press(string button)
-    {
-        if (Buttons.TryGetValue(button, out var key)) Input.PressKey(key);
-    }
-
-    /// <summary>Stand-in only: holds a key down from the next frame on, or lets it go.</summary>
+    // Stand-in only: holds the key (or button: "Forward", "Run", ...) down from the next frame on, or lets it go.
     public static void Hold(KeyCode key, bool down) => Input.SetKey(key, down);
-
-    /// <summary>Stand-in only: Hold for a button name ("Forward", "Run", ...).</summary>
-    public static void Hold(string button, bool down)
-    {
-        if (Buttons.TryGetValue(button, out var key)) Input.SetKey(key, down);
-    }
+    public static void Hold(string button, bool down) => Hold(Buttons[button], down);
 }
 
+// The game's text windows and menu: the stand-in has none open, so none has the keys.
 public partial class Terminal : MonoBehaviour
 {
-    /// <summary>Whether its input line takes the keys; the stand-in has no window to type into.</summary>
-    protected bool m_focused;
+    protected bool m_focused = false;
 }
 
 public partial class Chat : Terminal
 {
     public static Chat instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     public bool HasFocus() => m_focused;
 }
@@ -226,38 +203,29 @@ public partial class Console : Terminal
 {
     public static Console instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     public static bool IsVisible() => instance != null && instance.m_focused;
 }
 
 public partial class Menu : MonoBehaviour
 {
-    private bool m_open;
+    private bool m_open = false;
 
     public static Menu instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     public static bool IsVisible() => instance != null && instance.m_open;
 }
 
 public partial class TextInput : MonoBehaviour
 {
-    private bool m_open;
+    private bool m_open = false;
 
     public static TextInput instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     public static bool IsVisible() => instance != null && instance.m_open;
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's Humanoid class (Valheim): a character with an inventory, equipment and attacks.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public partial class Humanoid : Character
@@ -10,11 +11,9 @@ public partial class Humanoid : Character
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     [NonSerialized] public ItemDrop.ItemData m_rightItem;
     [NonSerialized] public ItemDrop.ItemData m_leftItem;
-    [NonSerialized] public ItemDrop.ItemData m_chestItem;
-    [NonSerialized] public ItemDrop.ItemData m_legItem;
-    [NonSerialized] public ItemDrop.ItemData m_helmetItem;
-    [NonSerialized] public ItemDrop.ItemData m_shoulderItem;
-    [NonSerialized] public ItemDrop.ItemData m_utilityItem;
+    // Armour and the like, by slot (its item type).
+    private readonly Dictionary<ItemDrop.ItemData.ItemType, ItemDrop.ItemData> m_worn =
+        new Dictionary<ItemDrop.ItemData.ItemType, ItemDrop.ItemData>();
     protected Attack m_currentAttack;
     protected Attack m_previousAttack;
     private bool m_defaultItemsGiven;
@@ -34,7 +33,7 @@ public partial class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
 
     // The creature's own items (its weapon first) go into its inventory; what is not a weapon is worn.
-    public void GiveDefaultItems()
+    private void GiveDefaultItems()
     {
         if (m_defaultItemsGiven) return;
         m_defaultItemsGiven = true;
@@ -61,19 +60,18 @@ public partial class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return false;
-        switch (item.m_shared.m_itemType)
+        var type = item.m_shared.m_itemType;
+        if (IsWeapon(item) || type == ItemDrop.ItemData.ItemType.Tool) Swap(ref m_rightItem, item);
+        else if (type == ItemDrop.ItemData.ItemType.Shield) Swap(ref m_leftItem, item);
+        else if (type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs
+            || type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Shoulder
+            || type == ItemDrop.ItemData.ItemType.Utility)
         {
-            case ItemDrop.ItemData.ItemType.Shield: Swap(ref m_leftItem, item); break;
-            case ItemDrop.ItemData.ItemType.Chest: Swap(ref m_chestItem, item); break;
-            case ItemDrop.ItemData.ItemType.Legs: Swap(ref m_legItem, item); break;
-            case ItemDrop.ItemData.ItemType.Helmet: Swap(ref m_helmetItem, item); break;
-            case ItemDrop.ItemData.ItemType.Shoulder: Swap(ref m_shoulderItem, item); break;
-            case ItemDrop.ItemData.ItemType.Utility: Swap(ref m_utilityItem, item); break;
-            default:
-                if (!IsWeapon(item) && item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Tool) return false;
-                Swap(ref m_rightItem, item);
-                break;
+            m_worn.TryGetValue(type, out var slot);
+            Swap(ref slot, item);
+            m_worn[type] = item;
         }
+        else return false;
         return true;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's ItemDrop with ItemData and SharedData, and EffectList (Valheim): items, in hand and on the ground.
+// Stand-in for the game's ItemDrop with ItemData and SharedData, and EffectList (Valheim): items in hand and on the ground.
 using System;
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -18,10 +18,10 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (m_nview != null && m_nview.IsValid()) Load();
     }
 
-    /// <summary>Writes the item's own values (stack, quality, crafter, ...) into the object's ZDO.</summary>
+    // The item's own values into the object's ZDO.
     public void Save()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsOwner()) return;
         var zdo = m_nview.GetZDO();
         zdo.Set(ZDOVars.s_stack, m_itemData.m_stack);
         zdo.Set(ZDOVars.s_quality, m_itemData.m_quality);
@@ -31,7 +31,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         zdo.Set(ZDOVars.s_crafterName, m_itemData.m_crafterName ?? "");
     }
 
-    /// <summary>Reads the item's values back from the ZDO; what it does not hold stays as it is.</summary>
+    // The item's values back from the ZDO; what it does not hold stays.
     public void Load()
     {
         var zdo = m_nview.GetZDO();
@@ -49,7 +49,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         Save();
     }
 
-    /// <summary>Puts an item on the ground: a new object of its prefab with a copy of it (amount 0: the whole stack).</summary>
+    // An item on the ground: a new object of its prefab holding a copy of it (amount 0: the whole stack).
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         var prefab = item.m_dropPrefab;
@@ -65,18 +65,17 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public string GetHoverText()
     {
-        var text = m_itemData.m_shared.m_name;
-        if (m_itemData.m_quality > 1) text += "[" + m_itemData.m_quality + "]";
-        if (m_itemData.m_stack > 1) text += " x" + m_itemData.m_stack;
+        var text = m_itemData.m_shared.m_name + (m_itemData.m_quality > 1 ? "[" + m_itemData.m_quality + "]" : "")
+            + (m_itemData.m_stack > 1 ? " x" + m_itemData.m_stack : "");
         return Localization.instance.Localize(text + "\n[<color=yellow><b>$KEY_Use</b></color>] $inventory_pickup");
     }
 
     public string GetHoverName() => m_itemData.m_shared.m_name;
 
-    /// <summary>Picks the item up into the user's inventory.</summary>
+    // Picks the item up.
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
-        if (hold || user.GetInventory() == null || !user.GetInventory().AddItem(m_itemData)) return false;
+        if (hold || !user.GetInventory().AddItem(m_itemData)) return false;
         user.Message(MessageHud.MessageType.TopLeft, "$msg_added " + m_itemData.m_shared.m_name, m_itemData.m_stack, m_itemData.GetIcon());
         ZNetScene.instance.Destroy(gameObject);
         return true;
@@ -97,11 +96,11 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool m_equipped;
         public SharedData m_shared = new SharedData();
 
-        /// <summary>The item's prefab, found at run time: not copied with the object it sits in.</summary>
+        // The item's prefab, found at run time: not copied with the object the item sits in.
         [NonSerialized]
         public GameObject m_dropPrefab;
 
-        /// <summary>A copy of the item's own values; the shared data stays shared.</summary>
+        // A copy of the item's own values; the shared data stays shared.
         public ItemData Clone() => (ItemData)MemberwiseClone();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -111,53 +110,30 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return icons != null && icons.Length > 0 ? icons[Mathf.Clamp(m_variant, 0, icons.Length - 1)] : null;
         }
 
-        /// <summary>The item's damage at its own quality.</summary>
-        public HitData.DamageTypes GetDamage() => GetDamage(m_quality);
-
-        public HitData.DamageTypes GetDamage(int quality)
+        // The damage at its own quality.
+        public HitData.DamageTypes GetDamage()
         {
             var damage = m_shared.m_damages;
-            if (quality > 1) damage.Add(m_shared.m_damagesPerLevel, quality - 1);
+            if (m_quality > 1) damage.Add(m_shared.m_damagesPerLevel, m_quality - 1);
             return damage;
         }
 
-        /// <summary>The text shown for an item: description, crafter, quality and weight, unlocalized.</summary>
+        // Description, crafter, quality and weight, unlocalized.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride = -1, bool compact = false)
         {
             var sb = new StringBuilder();
             if (!compact) sb.Append(item.m_shared.m_description).Append('\n');
-            if (!crafting && !string.IsNullOrEmpty(item.m_crafterName))
-                sb.Append("\n$item_crafter: <color=orange>").Append(item.m_crafterName).Append("</color>");
-            if (item.m_shared.m_maxQuality > 1)
-                sb.Append("\n$item_quality: <color=orange>").Append(qualityLevel).Append("</color>");
-            int stack = stackOverride >= 0 ? stackOverride : item.m_stack;
-            sb.Append("\n$item_weight: <color=orange>").Append((item.m_shared.m_weight * stack).ToString("0.0")).Append("</color>");
-            return sb.ToString();
+            if (!crafting && !string.IsNullOrEmpty(item.m_crafterName)) sb.Append("\n$item_crafter: <color=orange>" + item.m_crafterName + "</color>");
+            if (item.m_shared.m_maxQuality > 1) sb.Append("\n$item_quality: <color=orange>" + qualityLevel + "</color>");
+            float weight = item.m_shared.m_weight * (stackOverride >= 0 ? stackOverride : item.m_stack);
+            return sb.Append("\n$item_weight: <color=orange>" + weight.ToString("0.0") + "</color>").ToString();
         }
 
         public enum ItemType
         {
-            None = 0,
-            Material = 1,
-            Consumable = 2,
-            OneHandedWeapon = 3,
-            Bow = 4,
-            Shield = 5,
-            Helmet = 6,
-            Chest = 7,
-            Ammo = 9,
-            Customization = 10,
-            Legs = 11,
-            Hands = 12,
-            Trophy = 13,
-            TwoHandedWeapon = 14,
-            Torch = 15,
-            Misc = 16,
-            Shoulder = 17,
-            Utility = 18,
-            Tool = 19,
-            Attach_Atgeir = 20
+            Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Legs = 11,
+            Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20
         }
 
         [Serializable]
@@ -196,23 +172,19 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-/// <summary>Effects (sounds, particles) made at a point: copies of their prefabs.</summary>
+// Effects (sounds, particles) made at a point: copies of their prefabs.
 [Serializable]
 public partial class EffectList
 {
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
+    public void Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
     {
-        var made = new System.Collections.Generic.List<GameObject>();
         foreach (var e in m_effectPrefabs)
         {
             if (e == null || !e.m_enabled || e.m_prefab == null) continue;
-            var go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot, baseParent);
-            go.transform.localScale *= scale;
-            made.Add(go);
+            UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot, baseParent).transform.localScale *= scale;
         }
-        return made.ToArray();
     }
 
     [Serializable]

@@ -30,6 +30,7 @@ public partial class LevelEffects : MonoBehaviour
         m_baseScale = transform.localScale;
     }
 
+    // Follows the creature's level: the one it woke with, and any it is given later.
     private void Update()
     {
         if (m_character != null && m_character.GetLevel() != m_shownLevel) SetupLevelVisualization(m_character.GetLevel());

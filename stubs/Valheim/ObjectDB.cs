@@ -1,5 +1,4 @@
 // Stand-in for the game's ObjectDB, Recipe, Piece (+Requirement), CraftingStation and StationExtension (Valheim).
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -13,7 +12,7 @@ public partial class ObjectDB : MonoBehaviour
 
     public static ObjectDB instance { get; private set; }
 
-    /// <summary>Takes over as the item database and builds its lookup; mods hook in here to add their items and recipes.</summary>
+    // Becomes the item database and builds its lookup; mods hook in here to add items and recipes.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
@@ -26,7 +25,7 @@ public partial class ObjectDB : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    /// <summary>Rebuilds the lookup by name from m_items.</summary>
+    // The lookup by name, from m_items.
     public void UpdateRegisters()
     {
         m_itemByHash.Clear();
@@ -36,24 +35,18 @@ public partial class ObjectDB : MonoBehaviour
         }
     }
 
-    public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
-
-    public GameObject GetItemPrefab(int hash)
+    public GameObject GetItemPrefab(string name)
     {
-        if (m_itemByHash.TryGetValue(hash, out var item) && item != null) return item;
-        // Items put into m_items since the last lookup was built are picked up here.
-        UpdateRegisters();
+        int hash = name.GetStableHashCode();
+        // Items put into m_items since the lookup was built are taken in on a miss.
+        if (!m_itemByHash.TryGetValue(hash, out var item) || item == null) UpdateRegisters();
         return m_itemByHash.TryGetValue(hash, out item) ? item : null;
     }
 
-    /// <summary>The first recipe that makes this item.</summary>
+    // The first recipe that makes this item.
     public Recipe GetRecipe(ItemDrop.ItemData item)
     {
-        foreach (var r in m_recipes)
-        {
-            if (r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name) return r;
-        }
-        return null;
+        return m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
     }
 }
 
@@ -69,20 +62,16 @@ public partial class Recipe : ScriptableObject
     public bool m_noCraftOnlyUpgrade;
     public int m_listSortWeight = 100;
 
-    /// <summary>The station level a quality needs: the recipe's minimum for quality 1, one more for each quality above.</summary>
+    // The station level a quality needs: the minimum for quality 1 and one more for each quality above.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int GetRequiredStationLevel(int quality)
-    {
-        return Mathf.Max(1, m_minStationLevel) + Mathf.Max(0, quality - 1);
-    }
+    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + Mathf.Max(0, quality - 1);
 }
 
 public partial class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public Requirement[] m_resources = new Requirement[0];
 
-    [Serializable]
+    [System.Serializable]
     public partial class Requirement
     {
         public ItemDrop m_resItem;
@@ -90,57 +79,48 @@ public partial class Piece : MonoBehaviour
         public int m_amountPerLevel = 1;
         public bool m_recover = true;
 
-        /// <summary>What one item of this quality costs: m_amount to make it, m_amountPerLevel per level for an upgrade.</summary>
+        // What making an item of this quality costs: m_amount for a new one, m_amountPerLevel per level for an upgrade.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public int GetAmount(int qualityLevel)
-        {
-            return qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
-        }
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 }
 
 public partial class CraftingStation : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "";
-    public Sprite m_icon;
     public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
     public float m_rangeBuild = 20f;
 
-    /// <summary>Opens the crafting window at this station for the local player.</summary>
+    // Opens the crafting window at this station for the local player.
     public bool Interact(Humanoid user, bool repeat, bool alt)
     {
-        if (repeat || !(user is Player player) || player != Player.m_localPlayer || InventoryGui.instance == null) return false;
+        if (repeat || user != Player.m_localPlayer || InventoryGui.instance == null) return false;
         InventoryGui.instance.Show(null, this);
         return true;
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    /// <summary>1, plus one for each kind of its extensions standing within their reach.</summary>
+    // 1, and one more for each kind of its extensions standing within their reach.
     public int GetLevel(bool checkExtensions = true)
     {
-        if (!checkExtensions) return 1;
         var kinds = new HashSet<string>();
-        var me = Utils.GetPrefabName(gameObject);
         foreach (var ext in StationExtension.s_extensions)
         {
-            if (ext == null || !ext.isActiveAndEnabled || ext.m_craftingStation == null || ext.m_craftingStation.name != me) continue;
-            if (Vector3.Distance(ext.transform.position, transform.position) > ext.m_maxStationDistance) continue;
-            kinds.Add(Utils.GetPrefabName(ext.gameObject));
+            if (checkExtensions && ext.isActiveAndEnabled && ext.m_craftingStation != null && ext.m_craftingStation.m_name == m_name
+                && Vector3.Distance(ext.transform.position, transform.position) <= ext.m_maxStationDistance)
+                kinds.Add(Utils.GetPrefabName(ext.gameObject));
         }
         return 1 + kinds.Count;
     }
 
-    public string GetHoverText()
-    {
-        return Localization.instance.Localize(m_name + " ( $item_quality " + GetLevel() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
-    }
+    public string GetHoverText() => Localization.instance.Localize(m_name + " ( $item_quality " + GetLevel() + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
 
     public string GetHoverName() => m_name;
 }
 
-/// <summary>A piece that raises the level of a crafting station near it.</summary>
+// A piece that raises the level of its crafting station standing near it.
 public partial class StationExtension : MonoBehaviour
 {
     internal static readonly List<StationExtension> s_extensions = new List<StationExtension>();
@@ -148,13 +128,7 @@ public partial class StationExtension : MonoBehaviour
     public CraftingStation m_craftingStation;
     public float m_maxStationDistance = 5f;
 
-    private void Awake()
-    {
-        s_extensions.Add(this);
-    }
+    private void Awake() => s_extensions.Add(this);
 
-    private void OnDestroy()
-    {
-        s_extensions.Remove(this);
-    }
+    private void OnDestroy() => s_extensions.Remove(this);
 }

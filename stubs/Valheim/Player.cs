@@ -7,7 +7,6 @@ using UnityEngine;
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
 
     public float m_maxInteractDistance = 5f;
     public float m_maxStamina = 100f;
@@ -40,18 +39,14 @@ public partial class Player : Humanoid
         m_walkSpeed = 1.6f;
         m_speed = 4f;
         m_runSpeed = 7f;
-        m_acceleration = 1f;
         m_jumpForce = 8f;
         m_jumpForceForward = 2f;
         m_health = 25f;
     }
 
-    public static List<Player> GetAllPlayers() => s_players;
-
     public override void Awake()
     {
         base.Awake();
-        s_players.Add(this);
         if (m_eye == null)
         {
             m_eye = transform.Find("EyePos");
@@ -70,7 +65,6 @@ public partial class Player : Humanoid
     public override void OnDestroy()
     {
         base.OnDestroy();
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
@@ -228,8 +222,6 @@ public partial class Player : Humanoid
     }
 
     public override GameObject GetHoverObject() => m_hovering;
-
-    public Character GetHoverCreature() => m_hoveringCreature;
 
     // Uses (E) or alt-uses (Shift+E) the Interactable the object belongs to.
     public void Interact(GameObject go, bool hold, bool alt)
@@ -389,15 +381,13 @@ public partial class Player : Humanoid
         if (recipe != null && recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
     }
 
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-
     public void AddKnownItem(ItemDrop.ItemData item)
     {
         if (item != null) m_knownMaterial.Add(item.m_shared.m_name);
     }
 
     // The station the crafting window is open at.
-    public CraftingStation GetCurrentCraftingStation() =>
+    private static CraftingStation GetCurrentCraftingStation() =>
         InventoryGui.instance != null && InventoryGui.IsVisible() ? InventoryGui.instance.m_currentStation : null;
 
     public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
@@ -408,7 +398,7 @@ public partial class Player : Humanoid
 
     // The recipe's station (its repair station for an upgrade when it names none) at the level
     // the quality needs.
-    public bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
+    private static bool RequiredCraftingStation(Recipe recipe, int qualityLevel, bool checkLevel)
     {
         CraftingStation need = recipe.m_craftingStation != null ? recipe.m_craftingStation
             : qualityLevel > 1 ? recipe.m_repairStation : null;

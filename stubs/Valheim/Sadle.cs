@@ -1,4 +1,5 @@
 // Stand-in for the game's Sadle class (Valheim): the saddle a rider mounts, steers through, and its stamina.
+using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -26,12 +27,12 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public EffectList m_drownEffects = new EffectList();
     public Sprite m_mountIcon;
 
-    public ZNetView m_nview;
-    public Character m_character;
-    public Tameable m_tambable;
-    public MonsterAI m_monsterAI;
-    public Speed m_speed;
-    public Vector3 m_controlDir;
+    [NonSerialized] public ZNetView m_nview;
+    [NonSerialized] public Speed m_speed;
+    [NonSerialized] public Vector3 m_controlDir;
+    private Character m_character;
+    private Tameable m_tambable;
+    private MonsterAI m_monsterAI;
 
     private bool m_haveValidUser;
     private float m_staminaRegenTimer;

@@ -15,9 +15,9 @@ public partial class Tameable : MonoBehaviour, Interactable, Hoverable
     public bool m_dropSaddleOnDeath = true;
     public Vector3 m_dropSaddleOffset = new Vector3(0f, 1f, 0f);
 
-    public ZNetView m_nview;
-    public Character m_character;
-    public MonsterAI m_monsterAI;
+    [NonSerialized] public ZNetView m_nview;
+    private Character m_character;
+    private MonsterAI m_monsterAI;
 
     private float m_tamingTimer;
 

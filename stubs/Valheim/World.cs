@@ -6,13 +6,7 @@ using UnityEngine.SceneManagement;
 
 public partial class FileHelpers
 {
-    public enum FileSource
-    {
-        Auto,
-        Local,
-        Cloud,
-        Legacy
-    }
+    public enum FileSource { Auto, Local, Cloud }
 }
 
 public partial class World
@@ -27,38 +21,28 @@ public partial class World
         m_seedName = seed;
     }
 
-    /// <summary>Writes the world's name and seed into the save folder, where the start menu lists worlds.</summary>
-    public void SaveWorldFWLData(DateTime now)
+    // Puts the world's name and seed into the save folder, where the start menu finds worlds.
+    public void SaveWorldFWLData(DateTime now) => Write("worlds_local", m_name + ".fwl", m_name + "\n" + m_seedName + "\n");
+
+    internal static void Write(string folder, string file, string text)
     {
-        var dir = Path.Combine(Utils.GetSaveDataPath(), "worlds_local");
+        var dir = Path.Combine(Utils.GetSaveDataPath(), folder);
         Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, m_name + ".fwl"), m_name + "\n" + m_seedName + "\n" + now.ToString("o") + "\n");
+        File.WriteAllText(Path.Combine(dir, file), text);
     }
 }
 
 public partial class PlayerProfile
 {
     private readonly string m_filename;
-    private readonly FileHelpers.FileSource m_fileSource;
     private string m_playerName = "";
     public bool m_firstSpawn = true;
 
-    public PlayerProfile(string filename, FileHelpers.FileSource fileSource)
-    {
-        m_filename = filename;
-        m_fileSource = fileSource;
-    }
+    public PlayerProfile(string filename, FileHelpers.FileSource fileSource) => m_filename = filename;
 
     public void SetName(string name) => m_playerName = name;
     public string GetName() => m_playerName;
-
-    /// <summary>Writes the character's name into the save folder.</summary>
-    public void Save()
-    {
-        var dir = Path.Combine(Utils.GetSaveDataPath(), m_fileSource == FileHelpers.FileSource.Cloud ? "characters" : "characters_local");
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, m_filename + ".fch"), m_playerName + "\n" + m_firstSpawn + "\n");
-    }
+    public void Save() => World.Write("characters_local", m_filename + ".fch", m_playerName + "\n");
 }
 
 public partial class Game : MonoBehaviour
@@ -66,9 +50,8 @@ public partial class Game : MonoBehaviour
     public static int m_worldLevel;
     private static string s_profileFile = "";
 
-    /// <summary>Picks the character the next world is played with.</summary>
+    // The character the next world is played with.
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) => s_profileFile = filename;
-
     public static string GetProfileFile() => s_profileFile;
 }
 
@@ -76,41 +59,31 @@ public partial class FejdStartup : MonoBehaviour
 {
     public World m_world;
     public bool m_startingWorld;
+    private ServerJoinData m_joinServer;
 
     public static FejdStartup instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
     private void OnDestroy()
     {
         if (instance == this) instance = null;
     }
 
-    /// <summary>Leaves the start menu for the game world's scene, "main".</summary>
-    public void TransitionToMainScene()
-    {
-        SceneManager.LoadScene("main");
-    }
-
-    private ServerJoinData m_joinServer;
+    // Leaves the start menu for the game world's scene.
+    public void TransitionToMainScene() => SceneManager.LoadScene("main");
 
     public void SetServerToJoin(ServerJoinData server) => m_joinServer = server;
 
-    /// <summary>The stand-in is one peer with no network: a server elsewhere cannot be reached.</summary>
-    public void JoinServer()
-    {
-        Debug.LogError("Cannot join " + m_joinServer?.m_dedicated?.m_address + ": the stand-in game has no network.");
-    }
+    // One peer with no network: a server elsewhere cannot be reached.
+    public void JoinServer() => Debug.LogError("Cannot join " + m_joinServer?.m_address + ": the stand-in game has no network.");
 }
 
 public partial class ServerJoinData
 {
-    public readonly ServerJoinDataDedicated m_dedicated;
+    public readonly string m_address;
 
-    public ServerJoinData(ServerJoinDataDedicated dedicated) => m_dedicated = dedicated;
+    public ServerJoinData(ServerJoinDataDedicated dedicated) => m_address = dedicated.m_address;
 }
 
 public partial class ServerJoinDataDedicated
@@ -123,19 +96,7 @@ public partial class ServerJoinDataDedicated
 public partial class Heightmap : MonoBehaviour
 {
     [Flags]
-    public enum Biome
-    {
-        None = 0,
-        Meadows = 1,
-        Swamp = 2,
-        Mountain = 4,
-        BlackForest = 8,
-        Plains = 16,
-        AshLands = 32,
-        DeepNorth = 64,
-        Ocean = 256,
-        Mistlands = 512
-    }
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512 }
 }
 
 public partial class WorldGenerator
@@ -144,33 +105,23 @@ public partial class WorldGenerator
 
     public static WorldGenerator instance => s_instance ?? (s_instance = new WorldGenerator());
 
-    /// <summary>The stand-in world is one meadow.</summary>
+    // The stand-in world is one meadow on the engine's flat ground.
     public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
-
-    /// <summary>The stand-in world's ground: the engine's flat ground.</summary>
     public float GetHeight(float wx, float wy) => Physics.GroundHeight(new Vector3(wx, 0f, wy));
 }
 
 public partial class ZoneSystem : MonoBehaviour
 {
-    /// <summary>The sea lies below the flat ground.</summary>
+    // The sea lies below the ground.
     public float m_waterLevel = -30f;
 
     public static ZoneSystem instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    private void Awake() => instance = this;
 
     public float GetGroundHeight(Vector3 p) => WorldGenerator.instance.GetHeight(p.x, p.z);
 
-    /// <summary>The whole flat world is always there.</summary>
+    // The whole world is always there.
     public bool IsZoneLoaded(Vector3 point) => true;
 }
 
@@ -182,15 +133,7 @@ public partial class EnvMan : MonoBehaviour
 
     public static EnvMan instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
+    private void Awake() => instance = this;
 }
 
 public partial class ClutterSystem : MonoBehaviour
@@ -199,41 +142,18 @@ public partial class ClutterSystem : MonoBehaviour
 
     public static ClutterSystem instance { get; private set; }
 
-    private void Awake()
-    {
-        instance = this;
-    }
+    private void Awake() => instance = this;
 
-    /// <summary>Grass is not rebuilt in the stand-in, so there is none to clear.</summary>
+    // No grass is grown in the stand-in, so there is none to clear.
     public void ClearAll()
     {
     }
 }
 
-public partial class Raven : MonoBehaviour
-{
-}
-
-public partial class Pickable : MonoBehaviour
-{
-}
-
-public partial class Destructible : MonoBehaviour
-{
-}
-
-public partial class MineRock : MonoBehaviour
-{
-}
-
-public partial class MineRock5 : MonoBehaviour
-{
-}
-
-public partial class TreeBase : MonoBehaviour
-{
-}
-
-public partial class TreeLog : MonoBehaviour
-{
-}
+public partial class Raven : MonoBehaviour { }
+public partial class Pickable : MonoBehaviour { }
+public partial class Destructible : MonoBehaviour { }
+public partial class MineRock : MonoBehaviour { }
+public partial class MineRock5 : MonoBehaviour { }
+public partial class TreeBase : MonoBehaviour { }
+public partial class TreeLog : MonoBehaviour { }

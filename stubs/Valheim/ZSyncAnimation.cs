@@ -1,4 +1,4 @@
-// Stand-in for the game's ZSyncAnimation class (Valheim): animation values kept in the object's ZDO.
+// Stand-in for the game's ZSyncAnimation class (Valheim): animation values set on the animator and kept in the object's ZDO.
 using UnityEngine;
 
 public partial class ZSyncAnimation : MonoBehaviour
@@ -7,34 +7,36 @@ public partial class ZSyncAnimation : MonoBehaviour
     private const int Base = 438569;
 
     private ZNetView m_nview;
-    private string m_lastTrigger = "";
+    private Animator m_animator;
 
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_animator = GetComponentInChildren<Animator>();
     }
 
-    public static int GetHash(string name) => name.GetStableHashCode();
+    public static int GetHash(string name) => Animator.StringToHash(name);
 
     private ZDO Zdo() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
 
     public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
 
-    public void SetBool(int hash, bool value) => Zdo()?.Set(Base + hash, value);
-
-    public bool GetBool(string name) => Zdo()?.GetBool(Base + GetHash(name)) ?? false;
+    public void SetBool(int hash, bool value)
+    {
+        if (m_animator != null) m_animator.SetBool(hash, value);
+        Zdo()?.Set(Base + hash, value);
+    }
 
     public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
 
-    public void SetFloat(int hash, float value) => Zdo()?.Set(Base + hash, value);
-
-    public float GetFloat(string name) => Zdo()?.GetFloat(Base + GetHash(name)) ?? 0f;
-
-    // A trigger fires once; the last one fired is kept for who wants to know.
-    public void SetTrigger(string name)
+    public void SetFloat(int hash, float value)
     {
-        m_lastTrigger = name;
+        if (m_animator != null) m_animator.SetFloat(hash, value);
+        Zdo()?.Set(Base + hash, value);
     }
 
-    public string GetLastTrigger() => m_lastTrigger;
+    public void SetTrigger(string name)
+    {
+        if (m_animator != null) m_animator.SetTrigger(name);
+    }
 }
