@@ -17,6 +17,9 @@ namespace PigRiding.Example
             var commands = new Commands(world);
             System.Console.WriteLine("Pig Riding in the stand-in world; config at " + world.ConfigPath + ". 'help' lists the commands.");
             foreach (var m in world.TakeMessages()) System.Console.WriteLine("[message] " + m);
+            // The mod's self-test plays on its own, as in the game, until it quits the game.
+            if (!string.IsNullOrEmpty(System.Environment.GetEnvironmentVariable("PIGRIDING_SELFTEST")))
+                while (!Application.quitRequested && Time.realtimeSinceStartup < 3600f) world.Frames(1);
             string line;
             while (!Application.quitRequested && (line = System.Console.ReadLine()) != null)
             {
