@@ -165,7 +165,7 @@ namespace PigRiding.Gameplay
                 if (gear == null || gear.Bags != __instance || !gear.NView.IsOwner()) return true;
                 // The bags open only when the worn kind has bags and nobody is riding.
                 if (TackRules.HasBags(gear.Kind) && !gear.HasRider()) return true;
-                gear.NView.InvokeRPC(uid, "RPC_OpenResponse", false);
+                gear.NView.InvokeRPC(uid, "OpenRespons", false);
                 return false;
             }
         }
