@@ -507,15 +507,16 @@ namespace PigRiding.Gameplay
                 return;
             }
 
-            // The maximum is taken before the write because the tack changes it. Health is then
-            // rescaled from the old maximum to the new one.
-            float full = Character.GetMaxHealth();
+            // The maximum and health are taken before the write because the tack changes them (a
+            // health never stored reads as the maximum). Health is then rescaled from the old
+            // maximum to the new one.
+            float full = Character.GetMaxHealth(), health = Character.GetHealth();
             var zdo = NView.GetZDO();
             zdo.Set(Keys.Kind, kind);
             zdo.Set(Keys.Quality, TackRules.ClampQuality(quality));
             zdo.Set(Keys.CrafterName, crafter);
             zdo.Set(Keys.CrafterId, crafterId);
-            Character.SetHealth(TackRules.ScaleHealth(Character.GetHealth(), full, Character.GetMaxHealth()));
+            Character.SetHealth(TackRules.ScaleHealth(health, full, Character.GetMaxHealth()));
             // The change is shown at once instead of waiting for the next Update.
             Show(Kind, Quality);
         }
@@ -615,13 +616,13 @@ namespace PigRiding.Gameplay
 
         void Clear()
         {
-            float full = Character.GetMaxHealth();
+            float full = Character.GetMaxHealth(), health = Character.GetHealth();
             var zdo = NView.GetZDO();
             zdo.Set(Keys.Kind, (int)TackKind.None);
             zdo.Set(Keys.Quality, 1);
             zdo.Set(Keys.CrafterName, "");
             zdo.Set(Keys.CrafterId, 0L);
-            Character.SetHealth(TackRules.ScaleHealth(Character.GetHealth(), full, Character.GetMaxHealth()));
+            Character.SetHealth(TackRules.ScaleHealth(health, full, Character.GetMaxHealth()));
             Show(TackKind.None, 1);
         }
 
