@@ -20,6 +20,16 @@ namespace PigRiding.Visual
         }
 
         /// <summary>
+        /// The parts hang under bone frames and beside the body, not under this object, so they
+        /// go when the look is thrown away.
+        /// </summary>
+        private void OnDestroy()
+        {
+            foreach (var r in _renderers)
+                if (r != null) Destroy(r.gameObject);
+        }
+
+        /// <summary>
         /// Adds the kept renderers to every level of the first LODGroup at or under root, so they
         /// show at whichever level the body shows and go when it is culled. Entries of destroyed
         /// renderers (an earlier look) are dropped on the way. No group: nothing to do.
