@@ -73,6 +73,7 @@ namespace UnityEngine
             Random.InitState(1234);
             Input.Clear();
             Application.quitRequested = false;
+            Physics.Ground = null;
         }
 
         internal static void Register(Component c)

@@ -144,7 +144,10 @@ namespace UnityEngine
     {
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        /// <summary>Stand-in only: the height of the ground under a point (the world is flat at y = 0).</summary>
-        public static float GroundHeight(Vector3 point) => 0f;
+        /// <summary>Stand-in only: the shape of the ground, flat at y = 0 while null; EngineLoop.Reset flattens it.</summary>
+        public static Func<Vector3, float> Ground;
+
+        /// <summary>Stand-in only: the height of the ground under a point.</summary>
+        public static float GroundHeight(Vector3 point) => Ground != null ? Ground(point) : 0f;
     }
 }
