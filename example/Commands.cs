@@ -81,7 +81,7 @@ namespace PigRiding.Example
                     if (verb == "alt-e") ZInput.Hold("AltPlace", true);
                     ZInput.Press("Use");
                     _world.Frames(2);
-                    ZInput.Hold("AltPlace", false);
+                    if (verb == "alt-e") ZInput.Hold("AltPlace", false);
                     return "";
                 case "move": return Move(a);
                 case "attack": return Press("Attack");
