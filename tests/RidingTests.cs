@@ -280,9 +280,9 @@ namespace PigRiding.Tests
             Assert.True(Vector3.Distance(at, gear.transform.position) < 0.05f);
             Assert.True(berry != null);
 
+            // Left to its own mind, the boar goes on with what its AI wants: the berry.
             cmd.Run("set 1_-_General MountFightsOnItsOwn true");
             world.Wait(12f);
-            // It went for the berry and ate it.
             Assert.True(berry == null);
             Assert.True(Me.IsRiding());
         }
@@ -299,7 +299,7 @@ namespace PigRiding.Tests
             var run = gear.Character.m_runSpeed;
             Assert.Equal(run * (1f + Cfg.FlatRunBonus.Value), Flat(gear.Character.GetVelocity()), 0.1f);
 
-            // Up a 32 degree slope: no bonus, the climb speed stays.
+            // Up a 32 degree slope: the run along it, without the bonus, keeps its climb.
             var x0 = gear.transform.position.x + 1f;
             var tan = Mathf.Tan(32f * Mathf.Deg2Rad);
             Physics.Ground = p => Mathf.Max(0f, (p.x - x0) * tan);
