@@ -266,7 +266,13 @@ namespace PigRiding.Example
 
         private GameObject Obj(string id)
         {
-            return _ids.TryGetValue(Int(id), out var go) && go != null ? go : throw new KeyNotFoundException("no object " + id);
+            return Find(Int(id)) ?? throw new KeyNotFoundException("no object " + id);
+        }
+
+        /// <summary>The object with that id, null when there is none (any more).</summary>
+        public GameObject Find(int id)
+        {
+            return _ids.TryGetValue(id, out var go) && go != null ? go : null;
         }
 
         public int Id(GameObject go)

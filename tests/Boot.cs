@@ -23,5 +23,11 @@ namespace PigRiding.Tests
             world = StandInWorld.Start(folder ?? NewFolder(), headless);
             return new Commands(world);
         }
+
+        /// <summary>Runs "spawn what" and returns the creature it made.</summary>
+        public static UnityEngine.GameObject Spawn(Commands cmd, string what)
+        {
+            return cmd.Find(int.Parse(cmd.Run("spawn " + what).Split('\n')[0]));
+        }
     }
 }

@@ -21,9 +21,9 @@ namespace PigRiding.Tests
 
         private static BoarGrowth Spawn(Commands cmd, string line, out int id)
         {
-            var shown = id = int.Parse(cmd.Run(line).Split('\n')[0]);
-            return Character.GetAllCharacters().Where(c => !c.IsPlayer()).Select(c => c.gameObject)
-                .First(g => cmd.Id(g) == shown).GetComponent<BoarGrowth>();
+            var go = Boot.Spawn(cmd, line.Substring("spawn ".Length));
+            id = cmd.Id(go);
+            return go.GetComponent<BoarGrowth>();
         }
 
         private static BoarGrowth Spawn(Commands cmd, string line) => Spawn(cmd, line, out _);

@@ -27,16 +27,10 @@ namespace PigRiding.Tests
     {
         private static Player Me => Player.m_localPlayer;
 
-        private static GameObject Spawn(Commands cmd, string what)
-        {
-            var id = int.Parse(cmd.Run("spawn " + what).Split('\n')[0]);
-            return Object.FindObjectsByType<Character>(FindObjectsSortMode.None).Select(c => c.gameObject).First(g => cmd.Id(g) == id);
-        }
-
         /// <summary>A tame boar wearing the piece, put on by the player.</summary>
         private static BoarGear Saddled(Commands cmd, string boar = "Boar 2", string piece = "PigRiding_Saddle", int quality = 1)
         {
-            var go = Spawn(cmd, boar);
+            var go = Boot.Spawn(cmd, boar);
             cmd.Run("tame");
             cmd.Run($"give {piece} 1 {quality}");
             cmd.Run("look " + cmd.Id(go));

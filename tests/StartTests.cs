@@ -36,10 +36,10 @@ namespace PigRiding.Tests
             }
             Assert.Equal(34, ObjectDB.instance.m_recipes.Count(r => Items.KindOf(r.m_item.m_itemData) != TackKind.None));
 
-            var boar = Spawned(cmd, "Boar");
+            var boar = Boot.Spawn(cmd, "Boar");
             Assert.NotNull(boar.GetComponent<BoarGear>());
             Assert.NotNull(boar.GetComponent<BoarGrowth>());
-            var lox = Spawned(cmd, "Lox");
+            var lox = Boot.Spawn(cmd, "Lox");
             Assert.Null(lox.GetComponent<BoarGear>());
             Assert.Null(lox.GetComponent<BoarGrowth>());
 
@@ -48,13 +48,6 @@ namespace PigRiding.Tests
             world.Frames(1);
             Assert.False(OwnsPatches(PigRidingPlugin.PluginGuid));
             Assert.True(OwnsPatches(Jotunn.Main.ModGuid));
-        }
-
-        private static GameObject Spawned(Commands cmd, string prefab)
-        {
-            var id = int.Parse(cmd.Run("spawn " + prefab).Split('\n')[0]);
-            return UnityEngine.Object.FindObjectsByType<Character>(FindObjectsSortMode.None)
-                .Select(c => c.gameObject).First(g => cmd.Id(g) == id);
         }
 
         [Fact]

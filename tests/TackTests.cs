@@ -19,9 +19,9 @@ namespace PigRiding.Tests
 
         private static Character Spawn(Commands cmd, string prefab, int stars = 2, bool tame = true)
         {
-            var id = int.Parse(cmd.Run("spawn " + prefab + " " + stars).Split('\n')[0]);
+            var c = Boot.Spawn(cmd, prefab + " " + stars).GetComponent<Character>();
             if (tame) cmd.Run("tame");
-            return Object.FindObjectsByType<Character>(FindObjectsSortMode.None).First(c => cmd.Id(c.gameObject) == id);
+            return c;
         }
 
         private static string Look(Commands cmd, Component c, string at = "") => cmd.Run("look " + cmd.Id(c.gameObject) + at);
