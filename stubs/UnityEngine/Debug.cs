@@ -13,12 +13,6 @@ namespace UnityEngine
         Exception = 4
     }
 
-    public enum RuntimePlatform
-    {
-        WindowsPlayer = 2,
-        LinuxPlayer = 13
-    }
-
     public static partial class Debug
     {
         public static void Log(object message) => Write(LogType.Log, message, "");
@@ -46,7 +40,6 @@ namespace UnityEngine
         public static bool isBatchMode { get; set; }
         public static bool runInBackground { get; set; }
         public static string version { get; set; } = "0.220.5";
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "IronGate", "Valheim");
         public static void Quit() => quitRequested = true;
 

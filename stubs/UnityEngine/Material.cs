@@ -167,8 +167,6 @@ namespace UnityEngine
             if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color;
         }
 
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
-        public void SetPixels(Color[] colors) => Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
 
         public void SetPixels32(Color32[] colors)
         {

@@ -38,7 +38,6 @@ namespace UnityEngine
             }
         }
 
-        public void StopAllCoroutines() => EngineLoop.StopAll(this);
     }
 
     public partial class YieldInstruction { }

@@ -38,7 +38,6 @@ namespace UnityEngine
 
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-        public int GetSiblingIndex() => (object)m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -65,11 +64,6 @@ namespace UnityEngine
                 m_LocalScale = (object)parent == null ? scale : Divide(scale, parent.lossyScale);
             }
             EngineLoop.RefreshActive(m_GameObject);
-        }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
         }
 
         public bool IsChildOf(Transform parent)
@@ -199,7 +193,6 @@ namespace UnityEngine
         }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Vector3 TransformVector(Vector3 vector)
         {

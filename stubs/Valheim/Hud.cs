@@ -14,7 +14,6 @@ public partial class Localization
     // Made on first use, in English, as the game does.
     public static Localization instance => s_instance ?? (s_instance = new Localization());
 
-    public string GetSelectedLanguage() => m_language;
 
     // "English" or "German".
     public void SetLanguage(string language) => m_language = language;

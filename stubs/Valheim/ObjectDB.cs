@@ -43,11 +43,6 @@ public partial class ObjectDB : MonoBehaviour
         return m_itemByHash.TryGetValue(hash, out item) ? item : null;
     }
 
-    // The first recipe that makes this item.
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        return m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-    }
 }
 
 public partial class Recipe : ScriptableObject

@@ -41,7 +41,6 @@ public partial class PlayerProfile
     public PlayerProfile(string filename, FileHelpers.FileSource fileSource) => m_filename = filename;
 
     public void SetName(string name) => m_playerName = name;
-    public string GetName() => m_playerName;
     public void Save() => World.Write("characters_local", m_filename + ".fch", m_playerName + "\n");
 }
 
@@ -52,7 +51,6 @@ public partial class Game : MonoBehaviour
 
     // The character the next world is played with.
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource) => s_profileFile = filename;
-    public static string GetProfileFile() => s_profileFile;
 }
 
 public partial class FejdStartup : MonoBehaviour

@@ -34,7 +34,6 @@ public partial class ZNet : MonoBehaviour
 
     public DateTime GetTime() => new DateTime(TimeSpan.FromSeconds(m_netTime).Ticks);
     public bool IsServer() => s_isServer;
-    public static long GetUID() => ZDOMan.GetSessionID();
 
     // The other peers: there are none.
     public List<ZNetPeer> GetPeers() => m_peers;
@@ -48,7 +47,6 @@ public partial class ZNet : MonoBehaviour
         s_world = world;
     }
 
-    public static World GetWorld() => s_world;
 
     // Forgets a remote host: this peer hosts.
     public static void ResetServerHost() => s_isServer = true;

@@ -30,7 +30,6 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => Add(name, (s, a) => f(s, Arg<T>(a, 0)));
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1)));
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, (s, a) => f(s, Arg<T>(a, 0), Arg<U>(a, 1), Arg<V>(a, 2)));
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     private void Add(string name, Action<long, object[]> f) => m_functions[name.GetStableHashCode()] = f;
 
