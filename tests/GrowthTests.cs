@@ -60,6 +60,8 @@ namespace PigRiding.Tests
             Assert.Equal(1, g.Level);
             cmd.Run("set 2_-_Growing XpScale 20");
             Assert.Contains("[message] Boar has grown: level 4.", Kill(cmd, 1));
+            // A never-hurt boar stays at full health as its maximum grows.
+            Assert.Contains("health 22/22", cmd.Run("status 1"));
             Kill(cmd, 1);
             cmd.Run("set 2_-_Growing XpScale 9");
             Assert.Contains("[message] Boar is big enough to carry you now.", Kill(cmd, 1));

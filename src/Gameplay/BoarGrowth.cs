@@ -354,11 +354,12 @@ namespace PigRiding.Gameplay
         {
             if (amount <= 0f || !Grows) return;
 
-            // Level, ridability and max health are read before Xp changes, because GetMaxHealth is
-            // patched to follow the level and returns the new maximum once Xp is stored.
+            // Level, ridability, max health and health are read before Xp changes, because
+            // GetMaxHealth is patched to follow the level and returns the new maximum once Xp is
+            // stored (and a health never stored reads as that maximum).
             int before = Level;
             bool wasRidable = CanCarry;
-            float max = Character.GetMaxHealth();
+            float max = Character.GetMaxHealth(), health = Character.GetHealth();
 
             NView.GetZDO().Set(Keys.Xp, Xp + amount);
 
@@ -368,7 +369,7 @@ namespace PigRiding.Gameplay
 
             // Current health is rescaled from the old maximum to the new one, so the level-up does
             // not leave the boar relatively more hurt.
-            Character.SetHealth(TackRules.ScaleHealth(Character.GetHealth(), max, Character.GetMaxHealth()));
+            Character.SetHealth(TackRules.ScaleHealth(health, max, Character.GetMaxHealth()));
             NView.InvokeRPC(ZNetView.Everybody, "PR_News",
                 !wasRidable && CanCarry ? "pr_msg_canride" : "pr_msg_levelup", now);
         }
