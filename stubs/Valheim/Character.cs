@@ -389,12 +389,11 @@ public partial class Character : MonoBehaviour, Hoverable
             m_currentVel = Vector3.ProjectOnPlane(m_currentVel, m_lastGroundNormal);
 
         Vector3 vel = m_body.linearVelocity;
+        // Walking drives the body's level speed; its vertical speed stays the body's own (gravity,
+        // the ground under it, a jump), so a steep climb is slower than the walk wants.
         Vector3 change = m_currentVel + m_pushForce - vel;
-        if (!IsOnGround())
-        {
-            change.y = 0f;
-            change *= AirControl;
-        }
+        change.y = 0f;
+        if (!IsOnGround()) change *= AirControl;
         m_body.linearVelocity = vel + change;
 
         if (moveDir.magnitude > 0.1f || InAttack()) UpdateRotation(m_running ? m_runTurnSpeed : m_turnSpeed, dt);
