@@ -16,9 +16,9 @@ namespace PigRiding.Example
         public const string Help =
             "spawn <prefab> [stars] | tame | give <item> [amount] [quality] | near | look <id> [x y z] | hover\n" +
             "use <item> | e | alt-e | move <forward|back|left|right|none> [run] | attack | secondary | jump\n" +
-            "key <KeyCode> | goto <x> <z> | wait <seconds> | hit <id> <amount> [blunt|slash|pierce|fire] [by <id>]\n" +
-            "drop <item> [amount] | station <prefab> | recipes | craft <n> | put <item> [amount] | inv\n" +
-            "tooltip <item> | status <id> | set <section> <key> <value> | lang <English|German> | quit";
+            "key <KeyCode> | goto <x> <z> | wait <seconds> | hit <id> <amount> [blunt|slash|pierce|fire] [by <id>|me]\n" +
+            "drop <item> [amount] | station <prefab> | recipes | craft <n> | put <item> [amount] | take <item> [amount]\n" +
+            "close | inv | tooltip <item> | status <id> | set <section> <key> <value> | lang <English|German> | quit";
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         private readonly StandInWorld _world;
@@ -43,7 +43,7 @@ namespace PigRiding.Example
             {
                 sb.Append(Do(words[0].ToLowerInvariant(), words.Skip(1).ToArray()));
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentOutOfRangeException || e is KeyNotFoundException)
             {
                 sb.Append("? " + e.Message + "\n" + Help);
             }
@@ -110,10 +110,17 @@ namespace PigRiding.Example
                 case "recipes": return Recipes();
                 case "craft": return Craft(Int(a[0]));
                 case "put":
+                case "take":
                     var box = InventoryGui.instance.m_currentContainer;
                     if (box == null) return "no container is open";
-                    var put = Item(a[0]);
-                    box.GetInventory().MoveItemToThis(Me.GetInventory(), put, a.Length > 1 ? Int(a[1]) : put.m_stack);
+                    var (from, to) = verb == "put" ? (Me.GetInventory(), box.GetInventory()) : (box.GetInventory(), Me.GetInventory());
+                    var moved = Item(a[0], from);
+                    to.MoveItemToThis(from, moved, a.Length > 1 ? Int(a[1]) : moved.m_stack);
+                    _world.Frames(1);
+                    return "";
+                case "close":
+                    InventoryGui.instance.Hide();
+                    _world.Frames(1);
                     return "";
                 case "inv":
                     return string.Join("\n", Me.GetInventory().GetAllItems().Select(i =>
@@ -193,7 +200,7 @@ namespace PigRiding.Example
             else if (type == "fire") hit.m_damage.m_fire = amount;
             else hit.m_damage.m_slash = amount;
             var by = Array.IndexOf(a, "by");
-            if (by >= 0) hit.SetAttacker(Obj(a[by + 1]).GetComponent<Character>());
+            if (by >= 0) hit.SetAttacker(a[by + 1] == "me" ? Me : Obj(a[by + 1]).GetComponent<Character>());
             target.Damage(hit);
             _world.Frames(1);
             return target == null ? "it died" : $"health {target.GetHealth():0.##}/{target.GetMaxHealth():0.##}";
@@ -257,10 +264,11 @@ namespace PigRiding.Example
                    + $"tamed {c.IsTamed()}" + (saddle != null ? $", stamina {saddle.GetStamina():0.#}/{saddle.GetMaxStamina():0.#}" : "");
         }
 
-        private ItemDrop.ItemData Item(string name)
+        private ItemDrop.ItemData Item(string name, Inventory inventory = null)
         {
-            var item = Me.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name)
-                       ?? Me.GetInventory().GetAllItems().FirstOrDefault(i => Loc(i.m_shared.m_name) == name);
+            inventory = inventory ?? Me.GetInventory();
+            var item = inventory.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name)
+                       ?? inventory.GetAllItems().FirstOrDefault(i => Loc(i.m_shared.m_name) == name);
             return item ?? throw new KeyNotFoundException("not in the inventory: " + name);
         }
 

@@ -57,6 +57,8 @@ namespace PigRiding.Tests
             Give(cmd, "DeerHide:10,LeatherScraps:30,Wood:10,Resin:5,TrollHide:5,Bronze:5,Iron:5");
             Assert.StartsWith("1 Workbench", cmd.Run("station piece_workbench"));
             Assert.Contains("craft Boar Saddle q1: DeerHide:4, LeatherScraps:6, Wood:4, Resin:2", Entries(cmd, "craft Boar Saddle q"));
+            // A number past the list is answered like any other mistake, and the start goes on.
+            Assert.EndsWith(Commands.Help, cmd.Run("craft 99"));
             Assert.Contains("[message] Crafted Boar Saddle", Craft(cmd, "craft Boar Saddle q"));
             Assert.Equal(new[] { 1 }, Qualities("PigRiding_Saddle"));
             Assert.Equal(new[] { 6, 24, 6, 3 }, new[] { Count("DeerHide"), Count("LeatherScraps"), Count("Wood"), Count("Resin") });

@@ -278,8 +278,7 @@ namespace PigRiding.Tests
             Assert.False(born.Sleeping);
             Assert.Equal(15f, born.Character.GetHealth(), 2);
 
-            var me = cmd.Id(StandInWorld.Player.gameObject);
-            Assert.StartsWith("it died", cmd.Run($"hit {b} 9999 blunt by {me}"));
+            Assert.StartsWith("it died", cmd.Run($"hit {b} 9999 blunt by me"));
             Assert.StartsWith("it died", cmd.Run($"hit {plain} 9999 blunt by {wild}"));
         }
 

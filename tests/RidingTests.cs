@@ -103,8 +103,7 @@ namespace PigRiding.Tests
             Assert.True(InventoryGui.IsVisible());
             Assert.Contains("In use", Mount(cmd, packed));
             Assert.False(Me.IsRiding());
-            InventoryGui.instance.Hide();
-            world.Frames(2);
+            cmd.Run("close");
             Mount(cmd, packed);
             Assert.True(Me.IsRiding());
             cmd.Run("e");
@@ -117,7 +116,7 @@ namespace PigRiding.Tests
             Mount(cmd, bags);
             Assert.False(Me.IsRiding());
             Assert.Same(bags.Bags, InventoryGui.instance.m_currentContainer);
-            InventoryGui.instance.Hide();
+            cmd.Run("close");
             bags.NView.InvokeRPC("RequestControl", Me.GetPlayerID());
             world.Frames(1);
             Assert.False(Me.IsRiding());

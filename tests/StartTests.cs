@@ -51,15 +51,25 @@ namespace PigRiding.Tests
         }
 
         [Fact]
-        public void HeadlessHostRegistersItemsWithoutModelsOrIcons()
+        public void ANoGraphicsStartRegistersItemsWithoutModelsOrIconsAndStillGivesThem()
         {
-            Boot.World(out _, headless: true);
+            var shown = new StringWriter();
+            var (input, output) = (System.Console.In, System.Console.Out);
+            System.Console.SetIn(new StringReader(string.Join("\n", Items.Kinds.Select(k => "give " + Items.PrefabName(k))) + "\ninv\nquit\n"));
+            System.Console.SetOut(shown);
+            try { Program.Main(new[] { Boot.NewFolder(), "-nographics" }); }
+            finally
+            {
+                System.Console.SetIn(input);
+                System.Console.SetOut(output);
+            }
             foreach (var kind in Items.Kinds)
             {
                 var prefab = ObjectDB.instance.GetItemPrefab(Items.PrefabName(kind));
                 Assert.NotNull(prefab);
                 Assert.Empty(prefab.GetComponentsInChildren<MeshFilter>(true));
                 Assert.Null(Items.Icon(kind, 1));
+                Assert.Contains($"({Items.PrefabName(kind)}) x1", shown.ToString());
             }
         }
 

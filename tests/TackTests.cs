@@ -129,10 +129,21 @@ namespace PigRiding.Tests
             Assert.Contains("[message] Someone has the saddlebags open.", cmd.Run("alt-e"));
             cmd.Run("give Wood 3");
             cmd.Run("put Wood 3");
-            InventoryGui.instance.Hide();
+            Assert.StartsWith("Boar – Saddlebags (1/6)\n", cmd.Run("hover"));
+            cmd.Run("close");
+            Assert.False(InventoryGui.IsVisible());
             Assert.Contains("[message] Empty the saddlebags first.", cmd.Run("alt-e"));
             Assert.Equal(TackKind.Saddlebags, boar.Kind);
             Assert.Null(Dropped(TackKind.Saddlebags));
+
+            // Emptied with take and shut, they come off.
+            cmd.Run("e");
+            cmd.Run("take Wood 3");
+            Assert.StartsWith("Boar – Saddlebags (0/6)\n", cmd.Run("hover"));
+            Assert.True(Has("Wood"));
+            cmd.Run("close");
+            cmd.Run("alt-e");
+            Assert.Equal(TackKind.None, boar.Kind);
         }
 
         [Fact]
@@ -202,7 +213,7 @@ namespace PigRiding.Tests
             var stored = new Inventory("", null, 3, 2);
             stored.Load(new ZPackage(boar.NView.GetZDO().GetString(ZDOVars.s_items, "")));
             Assert.Equal(5, stored.CountItems("$item_wood"));
-            InventoryGui.instance.Hide();
+            cmd.Run("close");
 
             // A war harness at q5 has 12 slots.
             var big = Boar(cmd);
@@ -211,7 +222,7 @@ namespace PigRiding.Tests
             Press(cmd, big, Bag, "e");
             Assert.Same(big.Bags, InventoryGui.instance.m_currentContainer);
             Assert.Equal(12, big.Bags.GetInventory().GetWidth() * big.Bags.GetInventory().GetHeight());
-            InventoryGui.instance.Hide();
+            cmd.Run("close");
 
             Assert.Contains("it died", cmd.Run($"hit {cmd.Id(boar.gameObject)} 1000"));
             Assert.Equal(2, Dropped(TackKind.Saddlebags).m_itemData.m_quality);
