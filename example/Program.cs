@@ -13,7 +13,8 @@ namespace PigRiding.Example
         {
             var folder = args.Length > 0 && !args[0].StartsWith("-")
                 ? args[0] : Path.Combine(Path.GetTempPath(), "pigriding-example");
-            var world = StandInWorld.Start(folder, System.Array.IndexOf(args, "-nographics") >= 0);
+            var world = StandInWorld.Start(folder, System.Array.IndexOf(args, "-nographics") >= 0,
+                System.Array.IndexOf(args, "-betterriding") >= 0);
             var commands = new Commands(world);
             System.Console.WriteLine("Pig Riding in the stand-in world; config at " + world.ConfigPath + ". 'help' lists the commands.");
             foreach (var m in world.TakeMessages()) System.Console.WriteLine("[message] " + m);

@@ -19,8 +19,11 @@ namespace PigRiding.Example
 
         public static Player Player => Player.m_localPlayer;
 
-        /// <summary>Boots a fresh world; the plug-in's config lives under folder/BepInEx/config.</summary>
-        public static StandInWorld Start(string folder, bool headless = false)
+        /// <summary>
+        /// Boots a fresh world; the plug-in's config lives under folder/BepInEx/config. With betterRiding, the
+        /// stand-in of that plug-in is loaded as if installed.
+        /// </summary>
+        public static StandInWorld Start(string folder, bool headless = false, bool betterRiding = false)
         {
             EngineLoop.Reset();
             PrefabManager.ResetStandIn();
@@ -36,6 +39,8 @@ namespace PigRiding.Example
             SceneManager.LoadScene("start");
             Paths.ConfigPath = Path.Combine(folder, "BepInEx", "config");
             Directory.CreateDirectory(Paths.ConfigPath);
+            if (betterRiding)
+                Object.DontDestroyOnLoad(new GameObject("BetterRiding").AddComponent<BetterRiding.Behaviour.MountAttackController>().gameObject);
             world.Plugin = Chainloader.LoadPluginStandIn(typeof(PigRidingPlugin), typeof(PigRidingPlugin).Assembly.Location);
 
             // The main scene: the network, the scene's prefabs, then the item database.
@@ -52,6 +57,7 @@ namespace PigRiding.Example
             game.AddComponent<InventoryGui>();
             game.AddComponent<Hud>();
             game.AddComponent<ZoneSystem>();
+            game.AddComponent<EnvMan>();
             game.SetActive(true);
             new GameObject("_GameCamera").AddComponent<GameCamera>();
             PrefabManager.RaiseVanillaPrefabsAvailable();

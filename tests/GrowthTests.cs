@@ -315,6 +315,23 @@ namespace PigRiding.Tests
         }
 
         [Fact]
+        public void AFedPairsLittersStopAtTheHerdLimit()
+        {
+            var cmd = Start(out _, 0f);
+            var pair = new[] { Spawn(cmd, "spawn Boar"), Spawn(cmd, "spawn Boar") };
+            cmd.Run("tame");
+            cmd.Run("give Raspberry 4");
+            cmd.Run("drop Raspberry 4");
+            cmd.Run("wait 30");
+            Assert.All(pair, g => Assert.False(g.Tameable.IsHungry()));
+            // Two piglets make the herd four, its limit: the pair bears no more.
+            Spawn(cmd, "spawn Boar_piggy");
+            Spawn(cmd, "spawn Boar_piggy");
+            cmd.Run("wait 300");
+            Assert.Equal(2, All<Growup>().Count);
+        }
+
+        [Fact]
         public void AJofurrSowsPigletCarriesTheBloodAPlainSowsNone()
         {
             var cmd = Start(out _, 1f);

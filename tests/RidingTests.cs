@@ -6,17 +6,6 @@ using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
 
-// Better Riding's mount attack, as the mod finds it by name when that mod is loaded.
-namespace BetterRiding.Behaviour
-{
-    public class MountAttackController : MonoBehaviour
-    {
-        public static int Runs;
-
-        private void Update() => Runs++;
-    }
-}
-
 namespace PigRiding.Tests
 {
     /// <summary>
@@ -356,24 +345,26 @@ namespace PigRiding.Tests
         }
 
         [Fact]
-        public void BetterRidingsMountAttackIsSkippedOnlyWhileRidingABoar()
+        public void BetterRidingStrikesFromALoxSaddleButABoarGoresWithoutIt()
         {
-            var cmd = Boot.World(out var world, headless: true);
-            new GameObject("BetterRiding").AddComponent<BetterRiding.Behaviour.MountAttackController>();
-            var gear = Saddled(cmd);
-            BetterRiding.Behaviour.MountAttackController.Runs = 0;
-            world.Frames(3);
-            Assert.Equal(3, BetterRiding.Behaviour.MountAttackController.Runs);
-
-            Mount(cmd, gear);
-            BetterRiding.Behaviour.MountAttackController.Runs = 0;
-            world.Frames(3);
-            Assert.Equal(0, BetterRiding.Behaviour.MountAttackController.Runs);
-
+            var cmd = new Commands(StandInWorld.Start(Boot.NewFolder(), headless: true, betterRiding: true));
+            var lox = cmd.Id(Boot.Spawn(cmd, "Lox"));
+            cmd.Run("tame");
+            cmd.Run("give SaddleLox");
+            cmd.Run($"look {lox}");
+            cmd.Run("use SaddleLox");
+            // The lox's head hides its saddle from the front: it is aimed at from the side.
+            cmd.Run("goto 2.5 3");
+            cmd.Run($"look {lox} 0 2.1 -0.1");
             cmd.Run("e");
-            BetterRiding.Behaviour.MountAttackController.Runs = 0;
-            world.Frames(3);
-            Assert.Equal(3, BetterRiding.Behaviour.MountAttackController.Runs);
+            Assert.True(Me.IsRiding());
+            Assert.Contains("[message] Better Riding: you strike from the saddle", cmd.Run("attack"));
+
+            cmd.Run("goto 20 0");
+            var gear = Saddled(cmd);
+            Mount(cmd, gear);
+            Assert.DoesNotContain("Better Riding", cmd.Run("attack"));
+            Assert.True(gear.Character.InAttack());
         }
     }
 }

@@ -112,8 +112,8 @@ namespace PigRiding.Tests
             Assert.Empty(UnityEngine.Object.FindObjectsByType<Dev.SelfTest>(FindObjectsSortMode.None));
         }
 
-        [Fact]
-        public void SelfTestWritesItsReportAndQuits()
+        /// <summary>Starts the example with the self-test and the given scene flags; returns its report.</summary>
+        private static string SelfTestReport(params string[] flags)
         {
             var folder = Boot.NewFolder();
             var report = Path.Combine(folder, "out");
@@ -124,10 +124,26 @@ namespace PigRiding.Tests
                 RedirectStandardOutput = true,
             };
             start.Environment["PIGRIDING_SELFTEST"] = report;
+            foreach (var flag in flags) start.Environment["PIGRIDING_SELFTEST_" + flag] = "1";
             using var game = Process.Start(start);
             game.StandardOutput.ReadToEnd();
             Assert.True(game.WaitForExit(60000));
-            Assert.EndsWith("RESULT pass 0 fail 0", File.ReadAllText(Path.Combine(report, "report.txt")).TrimEnd());
+            return File.ReadAllText(Path.Combine(report, "report.txt")).TrimEnd();
+        }
+
+        [Fact]
+        public void SelfTestWritesItsReportAndQuits()
+        {
+            Assert.EndsWith("RESULT pass 0 fail 0", SelfTestReport());
+        }
+
+        [Fact]
+        public void SelfTestScenesPlayInTheStandInWorld()
+        {
+            // GROW's shared setup needs the main scene's EnvMan; what it left undone failed the feeding checks.
+            var report = SelfTestReport("WORLD", "GROW");
+            Assert.DoesNotContain("Exception", report);
+            Assert.Matches(@"RESULT pass [1-9]\d* fail 0$", report);
         }
     }
 }

@@ -109,6 +109,10 @@ public static partial class CreaturePrefabs
         saddle.m_maxUseRange = 6f;
         saddle.m_detachOffset = new Vector3(-1.5f, -1f, 0f);
         saddle.m_maxStamina = 200f;
+        // What a player aims at to mount: the saddle's box on the lox's back, around the seat.
+        var saddleBox = saddleGo.AddComponent<BoxCollider>();
+        saddleBox.center = new Vector3(0f, 2f, -0.1f);
+        saddleBox.size = new Vector3(1.4f, 0.5f, 1.8f);
         loxTame.m_saddle = saddle;
         var loxSaddle = Item("SaddleLox");
         if (loxSaddle != null) loxTame.m_saddleItem = loxSaddle.GetComponent<ItemDrop>();

@@ -61,14 +61,18 @@ public partial class Procreation : MonoBehaviour
         }
         if (UnityEngine.Random.value > m_pregnancyChance) return;
         if ((m_baseAI != null && m_baseAI.IsAlerted()) || (m_tameable != null && m_tameable.IsHungry())) return;
+        // The herd in range counts the grown and their young; partners are grown ones only.
         int kin = 0, partners = 0;
         string me = Utils.GetPrefabName(gameObject);
+        string young = m_offspring != null ? Utils.GetPrefabName(m_offspring) : me;
         foreach (var c in Character.GetAllCharacters())
         {
-            if (c == null || Utils.GetPrefabName(c.gameObject) != me) continue;
+            if (c == null) continue;
+            string name = Utils.GetPrefabName(c.gameObject);
+            if (name != me && name != young) continue;
             float d = Vector3.Distance(c.transform.position, transform.position);
             if (d <= m_totalCheckRange) kin++;
-            if (d <= m_partnerCheckRange && c.IsTamed()) partners++;
+            if (name == me && d <= m_partnerCheckRange && c.IsTamed()) partners++;
         }
         if (partners < 2 || kin >= m_maxCreatures) return;
         int love = zdo.GetInt("lovePoints", 0) + 1;
