@@ -43,7 +43,7 @@ namespace PigRiding.Example
             {
                 sb.Append(Do(words[0].ToLowerInvariant(), words.Skip(1).ToArray()));
             }
-            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentOutOfRangeException || e is KeyNotFoundException)
+            catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is KeyNotFoundException)
             {
                 sb.Append("? " + e.Message + "\n" + Help);
             }
@@ -128,7 +128,7 @@ namespace PigRiding.Example
                 case "tooltip":
                     var it = Item(a[0]);
                     return Loc(ItemDrop.ItemData.GetTooltip(it, it.m_quality, false, Game.m_worldLevel));
-                case "status": return Status(Obj(a[0]));
+                case "status": return Status(Creature(a[0]).gameObject);
                 case "set":
                     _world.Plugin.Config[a[0].Replace('_', ' '), a[1]].SetSerializedValue(string.Join(" ", a.Skip(2)));
                     return "";
@@ -191,7 +191,7 @@ namespace PigRiding.Example
 
         private string Hit(string[] a)
         {
-            var target = Obj(a[0]).GetComponent<Character>();
+            var target = Creature(a[0]);
             var hit = new HitData { m_point = target.transform.position, m_dir = Me.transform.forward };
             var amount = Float(a[1]);
             var type = a.Length > 2 && a[2] != "by" ? a[2] : "slash";
@@ -275,6 +275,11 @@ namespace PigRiding.Example
         private GameObject Obj(string id)
         {
             return Find(Int(id)) ?? throw new KeyNotFoundException("no object " + id);
+        }
+
+        private Character Creature(string id)
+        {
+            return Obj(id).GetComponent<Character>() ?? throw new KeyNotFoundException("not a creature: " + id);
         }
 
         /// <summary>The object with that id, null when there is none (any more).</summary>

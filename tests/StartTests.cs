@@ -74,6 +74,16 @@ namespace PigRiding.Tests
         }
 
         [Fact]
+        public void AWrongKeyOrABlowAtWhatIsNoCreatureIsAnsweredAndTheStartGoesOn()
+        {
+            var cmd = Boot.World(out _);
+            Assert.StartsWith("? ", cmd.Run("key NotAKey"));
+            var bench = cmd.Run("station piece_workbench").Split(' ')[0];
+            Assert.StartsWith("? not a creature: " + bench, cmd.Run($"hit {bench} 5"));
+            Assert.StartsWith("? not a creature: " + bench, cmd.Run("status " + bench));
+        }
+
+        [Fact]
         public void OldDefaultsMoveToTheNewOnesAndChosenValuesStay()
         {
             var folder = Boot.NewFolder();
