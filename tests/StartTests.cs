@@ -151,7 +151,8 @@ namespace PigRiding.Tests
         public void SelfTestScenesPlayInTheStandInWorld()
         {
             // GROW's shared setup needs the main scene's EnvMan; what it left undone failed the feeding checks.
-            var report = SelfTestReport("WORLD", "GROW");
+            // RIDE compares the charge's gore with the plain one, which it once read from the charge's own hits.
+            var report = SelfTestReport("WORLD", "GROW", "RIDE");
             Assert.DoesNotContain("Exception", report);
             Assert.Matches(@"RESULT pass [1-9]\d* fail 0$", report);
         }

@@ -153,11 +153,11 @@ namespace PigRiding.Dev
             // the charge's gore is a charge attack: 75 % harder, pushing twice as hard
             var dummy = target;
             float GoreDamage() => MaxHit(h => h.Item1 == dummy);
-            // With m_heavyUntil at 0 the gore is plain. Setting it one second ahead keeps the
-            // charge window open while the hit is measured.
+            // The plain gore is the one before the charge (goreHits). Hits, cleared before the
+            // charge, holds the charge's heavy gore on the target.
             boarborn.m_heavyUntil = 0f;
-            var plainDamage = GoreDamage();
-            var plainPush = Hits.Where(h => h.Item1 == dummy).Select(h => h.Item4).DefaultIfEmpty(0f).Max();
+            var plainDamage = goreHits.Select(h => h.Item3).DefaultIfEmpty(0f).Max();
+            var plainPush = goreHits.Select(h => h.Item4).DefaultIfEmpty(0f).Max();
             boarborn.m_heavyUntil = Time.time + 1f;
             var heavyDamage = GoreDamage();
             var heavyPush = Hits.Where(h => h.Item1 == dummy).Select(h => h.Item4).DefaultIfEmpty(0f).Max();
@@ -169,8 +169,7 @@ namespace PigRiding.Dev
                 $"the charge gore hits 75 % harder ({plainDamage:0.0} → {heavyDamage:0.0})");
             Check(plainPush > 0f && Mathf.Abs(heavyPush / plainPush - 2f) < 0.01f,
                 $"and pushes twice as hard ({plainPush:0} → {heavyPush:0})");
-            // Hits was last cleared before the charge, so this covers the charge and both gore
-            // measurements.
+            // Hits was last cleared before the charge, so this covers the charge.
             Check(!Hits.Any(h => h.Item1 == rider), "the boar never gores its rider");
 
             // a ridden boar stands still next to an enemy — no self-defence steering, drift or follow-up

@@ -34,7 +34,7 @@ namespace PigRiding.Dev
             if (tame != null && tame.m_saddle != null)
             {
                 var s = tame.m_saddle;
-                _report.Add($"  SADDLE anim {s.m_attachAnimation} attach {(s.m_attachPoint == null ? "-" : BonePath(s.m_attachPoint, prefab.transform))} local {prefab.transform.InverseTransformPoint(s.m_attachPoint.position)} detach {s.m_detachOffset} stamina {s.m_maxStamina} run {s.m_runStaminaDrain} swim {s.m_swimStaminaDrain} regen {s.m_staminaRegen}/{s.m_staminaRegenHungry} hoverOffset {s.m_hoverOffset} range {s.m_maxUseRange} icon {s.m_mountIcon?.name} hover '{s.m_hoverText}'");
+                _report.Add($"  SADDLE anim {s.m_attachAnimation} attach {(s.m_attachPoint == null ? "-" : BonePath(s.m_attachPoint, prefab.transform))} local {(s.m_attachPoint == null ? "-" : prefab.transform.InverseTransformPoint(s.m_attachPoint.position).ToString())} detach {s.m_detachOffset} stamina {s.m_maxStamina} run {s.m_runStaminaDrain} swim {s.m_swimStaminaDrain} regen {s.m_staminaRegen}/{s.m_staminaRegenHungry} hoverOffset {s.m_hoverOffset} range {s.m_maxUseRange} icon {s.m_mountIcon?.name} hover '{s.m_hoverText}'");
                 // Inactive renderers are included.
                 foreach (var r in s.GetComponentsInChildren<Renderer>(true))
                     _report.Add($"  SADDLE renderer {r.name} ({r.GetType().Name}) mats {string.Join(", ", r.sharedMaterials.Where(m => m != null).Select(m => $"{m.name} [{m.shader.name}] tex {(m.HasProperty("_MainTex") && m.mainTexture != null ? $"{m.mainTexture.name} {m.mainTexture.width}" : "-")}"))}");

@@ -46,7 +46,7 @@ namespace PigRiding.Dev
             GameObject wet = player.GetHoverObject();
             Check(wet != null && wet.GetComponent<Tameable>() != null,
                 "pointing at the shoulder hovers the boar (hover = " + (wet != null ? wet.name : "none") + ")");
-            if (wet != null) _report.Add("boar hover: " + Flat(wet.GetComponent<Tameable>().GetHoverText()));
+            if (wet != null) _report.Add("boar hover: " + Flat(wet.GetComponent<Tameable>()?.GetHoverText()));
 
             // Without a TackPart nothing is called, and the open check below fails after its 3 s
             // wait.

@@ -133,6 +133,7 @@ namespace PigRiding.Dev
                 }
                 // Puts the creature back to unit size after the sweep.
                 lox.transform.localScale = Vector3.one;
+                UnityEngine.Object.Destroy(anchor.gameObject);
             }
             Flush();
         }
