@@ -34,19 +34,19 @@ namespace PigRiding.Dev
             Stand(player, RearPart() + b.transform.right * -2.4f);
             // Kept so the report can show how far the boar turned while it was aimed at, as a
             // signed angle.
-            float facingDry = b.transform.eulerAngles.y;
+            float facingAtBags = b.transform.eulerAngles.y;
             yield return StartCoroutine(AimAt(player, RearPart));
-            GameObject dry = player.GetHoverObject();
-            Check(dry != null && dry.GetComponent<TackPart>() != null, string.Format("pointing at the bag hovers the bags (hover = {0}, boar turned {1:0}°)",
-                dry != null ? dry.name : "none", Mathf.DeltaAngle(facingDry, b.transform.eulerAngles.y)));
-            if (dry != null) _report.Add("bag hover: " + Flat(dry.GetComponentInParent<Hoverable>()?.GetHoverText()));
+            GameObject bagHover = player.GetHoverObject();
+            Check(bagHover != null && bagHover.GetComponent<TackPart>() != null, string.Format("pointing at the bag hovers the bags (hover = {0}, boar turned {1:0}°)",
+                bagHover != null ? bagHover.name : "none", Mathf.DeltaAngle(facingAtBags, b.transform.eulerAngles.y)));
+            if (bagHover != null) _report.Add("bag hover: " + Flat(bagHover.GetComponentInParent<Hoverable>()?.GetHoverText()));
             yield return StartCoroutine(Shot("b_hover_bags"));
 
             yield return StartCoroutine(AimAt(player, ShoulderPart));
-            GameObject wet = player.GetHoverObject();
-            Check(wet != null && wet.GetComponent<Tameable>() != null,
-                "pointing at the shoulder hovers the boar (hover = " + (wet != null ? wet.name : "none") + ")");
-            if (wet != null) _report.Add("boar hover: " + Flat(wet.GetComponent<Tameable>()?.GetHoverText()));
+            GameObject boarHover = player.GetHoverObject();
+            Check(boarHover != null && boarHover.GetComponent<Tameable>() != null,
+                "pointing at the shoulder hovers the boar (hover = " + (boarHover != null ? boarHover.name : "none") + ")");
+            if (boarHover != null) _report.Add("boar hover: " + Flat(boarHover.GetComponent<Tameable>()?.GetHoverText()));
 
             // Without a TackPart nothing is called, and the open check below fails after its 3 s
             // wait.
@@ -180,9 +180,9 @@ namespace PigRiding.Dev
                 yield return StartCoroutine(GoTo(player, southSide - faceOf * 6f));
                 ClearArea(southSide + faceOf * 8f, 26f);
 
-                foreach (var (climbName, climbDirected, climbLevel, climbSize) in ClimbBoars)
+                foreach (var (climbName, climbBorn, climbLevel, climbStars) in ClimbBoars)
                 {
-                    BoarGear climber = TameBoar(southSide - faceOf * 3f, 0f, climbDirected, climbLevel, climbSize, Coat.Gold);
+                    BoarGear climber = TameBoar(southSide - faceOf * 3f, 0f, climbBorn, climbLevel, climbStars, Coat.Gold);
                     yield return new WaitForSecondsRealtime(1.2f);      // the new boar says hello
                     climber.TryEquip(player, GiveTack(player, TackKind.Saddle, 3));
                     yield return new WaitForSecondsRealtime(0.8f);
@@ -234,7 +234,7 @@ namespace PigRiding.Dev
             float[] stepHeights = { 0.3f, 0.6f };
             foreach (float stepHeight in stepHeights)
             {
-                foreach (var (climbName, climbDirected, climbLevel, climbSize) in ClimbBoars)
+                foreach (var (climbName, climbBorn, climbLevel, climbStars) in ClimbBoars)
                 {
                     Vector3 spot = origin + new Vector3(0f, 0f, 8f);
                     List<GameObject> slabs = new List<GameObject>();
@@ -262,7 +262,7 @@ namespace PigRiding.Dev
                         }
                     }
 
-                    BoarGear climber = TameBoar(spot - Vector3.forward * 7f, 0f, climbDirected, climbLevel, climbSize, Coat.Gold);
+                    BoarGear climber = TameBoar(spot - Vector3.forward * 7f, 0f, climbBorn, climbLevel, climbStars, Coat.Gold);
                     yield return new WaitForSecondsRealtime(1.2f);
                     climber.TryEquip(player, GiveTack(player, TackKind.Saddle, 3));
                     yield return new WaitForSecondsRealtime(0.8f);

@@ -118,13 +118,13 @@ namespace PigRiding.Dev
             GiveTack(p, TackKind.Saddlebags, 4);
             GiveMats(inv, Cfg.Recipes[TackKind.LightWarHarness][4].Value);
             yield return StartCoroutine(UseStation(p, stations["piece_artisanstation"]));
-            Recipe heavy = ObjectDB.instance.m_recipes.FirstOrDefault(r =>
+            Recipe binding = ObjectDB.instance.m_recipes.FirstOrDefault(r =>
                 r != null && r.name == "Recipe_PigRiding_LightWarHarness_Q5");
             // Only the ★4 bags are held at this point, so the ★5 harness must be refused.
-            Check(heavy != null && !p.HaveRequirements(heavy, false, 1, 1),
+            Check(binding != null && !p.HaveRequirements(binding, false, 1, 1),
                   "bags of quality 4 cannot be bound into a harness");
             GiveTack(p, TackKind.Saddlebags, 5);
-            Check(heavy != null && p.HaveRequirements(heavy, false, 1, 1),
+            Check(binding != null && p.HaveRequirements(binding, false, 1, 1),
                   "with ★5 bags the harness can be bound");
 
             // multi-crafting binds one, not as many as could be bound
@@ -132,7 +132,7 @@ namespace PigRiding.Dev
             // Asks for 5 so that binding only one harness is a real test; the flag is switched
             // back off after.
             InventoryGui.instance.m_multiCraftAmount = 5;
-            if (heavy != null) DoCraft(heavy, null);
+            if (binding != null) DoCraft(binding, null);
             InventoryGui.instance.m_multiCrafting = false;
             Check(inv.GetAllItems().Count(i => Items.KindOf(i) == TackKind.LightWarHarness) == 1,
                   "multi-crafting binds one harness only");

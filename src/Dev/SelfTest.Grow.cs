@@ -25,7 +25,7 @@ namespace PigRiding.Dev
             var boar = TameBoar(_spot, 90f, false, 1, 0, Coat.Gold);
             yield return new WaitForSecondsRealtime(1f);
 
-            // (a) ordinary growth
+            // ordinary growth
             var growth = boar.Growth;
             Check(growth != null && growth.Grows && growth.Level == 1,
                 $"a plain tame boar grows (level {growth?.Level})");
@@ -36,7 +36,7 @@ namespace PigRiding.Dev
                 "too small to carry a rider, big enough from level 6 (ride level " +
                 $"{growth.RideLevel})");
 
-            // (b) a saddle is refused while the boar is too small
+            // a saddle is refused while the boar is too small
             var saddle = GiveTack(player, TackKind.Saddle, 1);
             boar.TryEquip(player, saddle);
             yield return new WaitForSecondsRealtime(0.5f);
@@ -51,7 +51,7 @@ namespace PigRiding.Dev
                   hover.Contains(Lang.T("pr_too_small_line")),
                 "the hover shows level, experience and 'too small'");
 
-            // (c) experience: 60 m at the master's side = 4 xp
+            // experience: 60 m at the master's side = 4 xp
             boar.AI.SetFollowTarget(player.gameObject);
             var at = boar.transform.position;
             for (var i = 1; i <= 6; i++)
@@ -70,7 +70,7 @@ namespace PigRiding.Dev
             boar.AI.SetFollowTarget(null);
             boar.transform.position = at;
 
-            // (d) the last blow feeds the hunter
+            // the last blow feeds the hunter
             var hunter = Dummy(_spot + new Vector3(3f, 0f, 3f));
             // At 10 health, 500 blunt is certain to be the killing blow. The expected 19 is 4 from
             // walking plus 15 for the kill.
@@ -85,7 +85,7 @@ namespace PigRiding.Dev
             Check(Mathf.Abs(growth.Xp - 19f) < 0.01f,
                 $"a killing blow gives 15 experience (4 → {growth.Xp:0.0})");
 
-            // (e) level 6: only then can it carry a rider; the saddle goes on
+            // level 6: only then can it carry a rider; the saddle goes on
             var full = boar.Character.GetMaxHealth();
             // Adding the gap to XpFor(6) lands exactly on the level 6 threshold, whatever
             // experience the boar already has (19 here).
@@ -107,7 +107,7 @@ namespace PigRiding.Dev
             yield return new WaitForSecondsRealtime(0.8f);
             Check(boar.Kind == TackKind.Saddle, "now the saddle goes on");
 
-            // (f) level 10, and a three-star boar
+            // level 10, and a three-star boar
             growth.AddXp(GrowRules.XpFor(10) - growth.Xp);
             yield return new WaitForSecondsRealtime(0.5f);
             Check(growth.Level == 10 && Mathf.Abs(boar.transform.localScale.x - 1.3f) < 0.01f,
@@ -117,7 +117,7 @@ namespace PigRiding.Dev
             // A three-star boar's size is split between the root scale and the LevelEffects
             // child's scale, so the two are multiplied. With no LevelEffects child the factor is
             // 1.
-            var visual = (stars.Character.GetComponentInChildren<LevelEffects>()?.transform);
+            var visual = stars.Character.GetComponentInChildren<LevelEffects>()?.transform;
             var shown = stars.transform.localScale.x *
                         (visual != null ? visual.localScale.x : 1f);
             Check(Mathf.Abs(shown - 1.3f) < 0.01f,
@@ -125,7 +125,7 @@ namespace PigRiding.Dev
                 $"× visual {visual?.localScale.x:0.00}) = {shown:0.000}");
             Check(stars.Growth.CanCarry, "a three-star boar carries a rider from level 1");
 
-            // (g) the Boarborn: black, stronger, its own tusks
+            // the Boarborn: black, stronger, its own tusks
             var born = TameBoar(_spot + new Vector3(4f, 0f, 0f), 90f, true, 1, 0, Coat.Night);
             yield return new WaitForSecondsRealtime(1f);
             Check(born.Growth.IsBorn && born.Character.m_name == "$pr_boarborn",
@@ -171,7 +171,7 @@ namespace PigRiding.Dev
             yield return StartCoroutine(MainShot("g_sizes",
                 Look(_spot + new Vector3(0f, 0.8f, 0f), 180f, 9f, 1.4f)));
 
-            // (h) a fallen Boarborn sleeps instead of dying
+            // a fallen Boarborn sleeps instead of dying
             Cfg.HibernationSeconds.Value = 4f;
             var killer = new HitData { m_point = born.Character.GetCenterPoint() };
             killer.m_damage.m_blunt = 99999f;
@@ -208,7 +208,7 @@ namespace PigRiding.Dev
             Check(boar == null || boar.Character == null || boar.Character.IsDead(),
                 "a plain boar dies as ever");
 
-            // (i) a Boarborn sow's piglet carries the blood
+            // a Boarborn sow's piglet carries the blood
             var sow = TameBoar(_spot + new Vector3(0f, 0f, 6f), 0f, true, 3, 1, Coat.Gold);
             yield return new WaitForSecondsRealtime(1f);
             // The instance IDs of all existing Growup objects are noted first. The new piglet is
@@ -238,7 +238,7 @@ namespace PigRiding.Dev
                 yield return new WaitForSecondsRealtime(0.2f);
                 // The position is noted because the grown boar is found by place. It must be a
                 // BoarGrowth not in the list before and within 2 m of this spot.
-                var blood = piglet.transform.position;
+                var pigletAt = piglet.transform.position;
                 var before = FindObjectsByType<BoarGrowth>(FindObjectsSortMode.None)
                     .Select(x => x.GetInstanceID()).ToList();
                 AccessTools.Method(typeof(Growup), "GrowUpdate")  // the piglet grows up
@@ -246,7 +246,7 @@ namespace PigRiding.Dev
                 yield return new WaitForSecondsRealtime(0.5f);
                 var grown = FindObjectsByType<BoarGrowth>(FindObjectsSortMode.None)
                     .Where(x => !before.Contains(x.GetInstanceID()) &&
-                                Vector3.Distance(x.transform.position, blood) < 2f)
+                                Vector3.Distance(x.transform.position, pigletAt) < 2f)
                     .FirstOrDefault();
                 Check(grown != null && grown.IsBorn && grown.Character.IsTamed(),
                     $"with the blood it grows into a tame Boarborn (born {grown?.BornState})");
@@ -259,7 +259,7 @@ namespace PigRiding.Dev
                 Cfg.BoarbornInheritChance.Value = saveChance;
             }
 
-            // (j) a plain sow's piglet carries none
+            // a plain sow's piglet carries none
             var plain = TameBoar(_spot + new Vector3(-5f, 0f, 6f), 0f, false, 1, 0, Coat.Gold);
             yield return new WaitForSecondsRealtime(1f);
             piglets = FindObjectsByType<Growup>(FindObjectsSortMode.None)

@@ -258,8 +258,8 @@ namespace PigRiding.Dev
             return Rms(cam);
         }
 
-        /// <summary>The boars for the climb check: a small plain one and two hill pigs.</summary>
-        private static readonly (string Label, bool Hill, int Level, int Stars)[] ClimbBoars =
+        /// <summary>The boars for the climb check: a small plain one and two Jofurr.</summary>
+        private static readonly (string Label, bool Born, int Level, int Stars)[] ClimbBoars =
         {
             ("small (plain 2* L1)", false, 1, 2),
             ("Jofurr 1* L5", true, 5, 1),
@@ -267,12 +267,12 @@ namespace PigRiding.Dev
         };
 
         /// <summary>Damage seen during a test: who took it, who dealt it, the damage and the push.</summary>
-        private static readonly List<(Character Absorber, Character Attacker, float Locus, float Push)> Hits = new List<(Character Absorber, Character Attacker, float Locus, float Push)>();
+        private static readonly List<(Character Target, Character Attacker, float Damage, float Push)> Hits = new List<(Character Target, Character Attacker, float Damage, float Push)>();
 
         /// <summary>The largest damage among the hits the filter picks, 0 when there are none.</summary>
-        private static float MaxHit(Func<(Character Absorber, Character Attacker, float Locus, float Push), bool> pick)
+        private static float MaxHit(Func<(Character Target, Character Attacker, float Damage, float Push), bool> pick)
         {
-            return Hits.Where(pick).Select(h => h.Locus).DefaultIfEmpty(0f).Max();
+            return Hits.Where(pick).Select(h => h.Damage).DefaultIfEmpty(0f).Max();
         }
     }
 }

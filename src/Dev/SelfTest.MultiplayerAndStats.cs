@@ -52,13 +52,13 @@ public partial class SelfTest : MonoBehaviour
         // server.
         Check(!ZNet.instance.IsServer(), "this client is not the server");
 
-        Recipe R(string name) => ObjectDB.instance.m_recipes
+        Recipe RecipeNamed(string name) => ObjectDB.instance.m_recipes
             .FirstOrDefault(x => x != null && x.name == name);
         // A missing recipe yields "-", so the check fails with a message instead of throwing.
-        string R1(string name) => R(name) == null ? "-"
-            : string.Join(",", R(name).m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount));
-        Check(R1("Recipe_PigRiding_Saddle_Q1") == ServerSaddleRecipe,
-            "the server's saddle recipe reached the client (must be Wood:3) = " + R1("Recipe_PigRiding_Saddle_Q1"));
+        string CostOf(string name) => RecipeNamed(name) == null ? "-"
+            : string.Join(",", RecipeNamed(name).m_resources.Select(q => q.m_resItem.name + ":" + q.m_amount));
+        Check(CostOf("Recipe_PigRiding_Saddle_Q1") == ServerSaddleRecipe,
+            "the server's saddle recipe reached the client (must be Wood:3) = " + CostOf("Recipe_PigRiding_Saddle_Q1"));
 
         Vector3 spot = FlatSpot(p.transform.position);
         yield return StartCoroutine(GoTo(p, spot));
@@ -72,7 +72,7 @@ public partial class SelfTest : MonoBehaviour
         Check(g.Growth.IsBorn && g.Growth.Level == 2,
             $"the client sees the Boarborn at level 2 (born {g.Growth.BornState}, level {g.Growth.Level})");
 
-        // 2. experience from the player reaches wherever the master is.
+        // experience from the player reaches wherever the master is.
         float xp0 = g.Growth.Xp;
         g.NView.InvokeRPC("PR_Xp", 30f);
         float until = Time.realtimeSinceStartup + 6f;
@@ -84,7 +84,7 @@ public partial class SelfTest : MonoBehaviour
         Check(Mathf.Abs(g.transform.localScale.x - GrowRules.Size(g.Growth.Level, true, Cfg.Grow)) < 0.01f,
             $"the client shows the size of its level ({g.transform.localScale.x:0.000})");
 
-        // 3. tack put on by the owning client.
+        // tack put on by the owning client.
         g.TryEquip(p, GiveTack(p, TackKind.HeavyWarHarness, 6));
         until = Time.realtimeSinceStartup + 10f;
         while (g.Kind != TackKind.HeavyWarHarness && Time.realtimeSinceStartup < until) yield return null;
@@ -108,7 +108,7 @@ public partial class SelfTest : MonoBehaviour
         Check(p.GetInventory().GetAllItems().Any(i => Items.KindOf(i) == TackKind.Saddlebags),
             "a second piece is refused on the client and kept");
 
-        // 4. and 5. riding and charging are owner RPCs.
+        // riding and charging are owner RPCs.
         var pc = p.GetComponent<PlayerController>();
         // The controller would otherwise feed real input through `SetControls` every step and
         // override `Ride`. It is turned back on after dismounting.
@@ -139,7 +139,7 @@ public partial class SelfTest : MonoBehaviour
 
         yield return new WaitForSecondsRealtime(1f);
 
-        // 6. the bags stay reachable.
+        // the bags stay reachable.
         g.Bags.Interact(p, false, false);
         until = Time.realtimeSinceStartup + 5f;
         while (!InventoryGui.IsVisible() && Time.realtimeSinceStartup < until) yield return null;
@@ -148,7 +148,7 @@ public partial class SelfTest : MonoBehaviour
         InventoryGui.instance.Hide();
         yield return new WaitForSecondsRealtime(1f);
 
-        // 7. the tack comes off, taken from beside the boar.
+        // the tack comes off, taken from beside the boar.
         Stand(p, g.transform.position + g.transform.right * -4f * g.transform.localScale.x);
         yield return new WaitForSecondsRealtime(0.5f);
         g.RequestUnequip(p);
@@ -165,7 +165,7 @@ public partial class SelfTest : MonoBehaviour
         int q = dropped != null ? dropped.m_itemData.m_quality : (held?.m_quality ?? 0);
         Check(q == 6, $"and comes back as an item with its quality (q {q}, {(dropped != null ? "on the ground" : held != null ? "picked up" : "missing")})");
 
-        // 8. a fallen Boarborn is put to sleep by its owner, not killed.
+        // a fallen Boarborn is put to sleep by its owner, not killed.
         yield return StartCoroutine(GiveToServer(g));
         var killed = new HitData { m_point = g.Character.GetCenterPoint() };
         // This far exceeds any health in this scene, so the hit is lethal.
@@ -227,13 +227,12 @@ public partial class SelfTest : MonoBehaviour
         int onTarget = 0;
         while (Time.realtimeSinceStartup < until && onTarget < 10)
         {
-            Camera cam0 = Utils.GetMainCamera();
+            Camera cam = Utils.GetMainCamera();
             // The cross product of the unit forward vector and the offset has the length of the
             // target's distance from the line of sight. Under 0.02 m counts as on target. Any miss
             // resets the count, so ten frames in a row are needed within four seconds.
-            onTarget = cam0 != null && Vector3.Cross(cam0.transform.forward, target() - cam0.transform.position).magnitude < 0.02f
+            onTarget = cam != null && Vector3.Cross(cam.transform.forward, target() - cam.transform.position).magnitude < 0.02f
                 ? onTarget + 1 : 0;
-            Camera cam = cam0;
             Vector3 eye = cam != null ? cam.transform.position : p.m_eye.position;
             Vector3 want = (target() - eye).normalized;
             p.SetLookDir(want);

@@ -59,17 +59,17 @@ namespace PigRiding.Dev
             Stand(player, basePoint + new Vector3(-6f, 0f, 0f));
             yield return new WaitForSecondsRealtime(2f);
 
-            Character lox = SpawnTame("Boar", basePoint);
-            Character asksvin = SpawnTame("Boar", basePoint + new Vector3(0f, 0f, 6f));
+            Character boar = SpawnTame("Boar", basePoint);
+            Character starBoar = SpawnTame("Boar", basePoint + new Vector3(0f, 0f, 6f));
             Character wolf = SpawnTame("Wolf", basePoint + new Vector3(0f, 0f, -6f));
-            if (asksvin != null)
+            if (starBoar != null)
             {
                 // Only this tame is raised to level 3, so its level effects can be compared with
                 // the others.
-                asksvin.SetLevel(3);
+                starBoar.SetLevel(3);
             }
             yield return new WaitForSecondsRealtime(3f);
-            foreach (var creature in new[] { lox, asksvin, wolf })
+            foreach (var creature in new[] { boar, starBoar, wolf })
             {
                 // A spawn that failed leaves null, and it is skipped.
                 if (creature == null) continue;
@@ -91,48 +91,48 @@ namespace PigRiding.Dev
                         string.Join(", ", r.sharedMaterials.Where(m => m != null).Select(m => m.name + " [" + m.shader.name + "]" +
                             (m.HasProperty("_Hue") ? string.Format(" hsv {0:0.00}/{1:0.00}/{2:0.00}", m.GetFloat("_Hue"), m.GetFloat("_Saturation"), m.GetFloat("_Value")) : ""))));
                 }
-                if (creature == lox)
+                if (creature == boar)
                 {
                     DumpBones(creature.transform, creature.name);
                 }
             }
-            if (lox != null)
+            if (boar != null)
             {
                 var anchor = new GameObject("research_seat").transform;
-                anchor.rotation = lox.transform.rotation;
+                anchor.rotation = boar.transform.rotation;
                 // The camera yaw is set relative to the creature's own yaw. This shot looks from
                 // one side at -90, and the sweep shots use +90 for the other side.
                 yield return StartCoroutine(MainShot("r00_boar_player_side",
-                    Look(lox.transform.position + Vector3.up * 0.6f, -90f + lox.transform.eulerAngles.y, 5.0f, 0.4f)));
+                    Look(boar.transform.position + Vector3.up * 0.6f, -90f + boar.transform.eulerAngles.y, 5.0f, 0.4f)));
 
                 // scale sweep with the player attached on the withers
                 foreach (float scale in new[] { 1f, 1.3f, 1.6f, 2f })
                 {
-                    lox.transform.localScale = Vector3.one * scale;
+                    boar.transform.localScale = Vector3.one * scale;
                     // Realtime waits keep their length whatever the time scale is. This one gives
                     // the rescaled creature a moment before its bounds are measured.
                     yield return new WaitForSecondsRealtime(0.4f);
-                    var b = RendererBounds(lox.gameObject);
+                    var b = RendererBounds(boar.gameObject);
                     _report.Add(string.Format("SCALE {0:0.0} bounds size {1} top {2:F2}",
-                        scale, b.size.ToString("F2"), b.max.y - lox.transform.position.y));
+                        scale, b.size.ToString("F2"), b.max.y - boar.transform.position.y));
                     // The seat sits on top of the rendered bounds and shifts with scale. At scale
                     // 2 it is 0.16 below the top and 0.2 behind the creature's centre along its
                     // facing.
-                    anchor.position = new Vector3(lox.transform.position.x, b.max.y - 0.08f * scale, lox.transform.position.z) - lox.transform.forward * 0.1f * scale;
+                    anchor.position = new Vector3(boar.transform.position.x, b.max.y - 0.08f * scale, boar.transform.position.z) - boar.transform.forward * 0.1f * scale;
                     foreach (var attachName in new[] { "attach_asksvin", "attach_lox" })
                     {
                         // Both attach names are tried at every scale. AttachStop runs before the
                         // next attach, so each shot shows a single attachment.
-                        player.AttachStart(anchor, lox.gameObject, false, false, false, attachName, new Vector3(0f, 0.5f, 0f), null);
+                        player.AttachStart(anchor, boar.gameObject, false, false, false, attachName, new Vector3(0f, 0.5f, 0f), null);
                         yield return new WaitForSecondsRealtime(1.2f);
                         yield return StartCoroutine(MainShot(string.Format("r01_s{0:0.0}_{1}_side", scale, attachName),
-                            Look(lox.transform.position + Vector3.up * 0.8f * scale, 90f + lox.transform.eulerAngles.y, 3.5f + 1.5f * scale, 0.6f)));
+                            Look(boar.transform.position + Vector3.up * 0.8f * scale, 90f + boar.transform.eulerAngles.y, 3.5f + 1.5f * scale, 0.6f)));
                         player.AttachStop();
                         yield return new WaitForSecondsRealtime(0.4f);
                     }
                 }
                 // Puts the creature back to unit size after the sweep.
-                lox.transform.localScale = Vector3.one;
+                boar.transform.localScale = Vector3.one;
                 UnityEngine.Object.Destroy(anchor.gameObject);
             }
             Flush();

@@ -102,10 +102,9 @@ namespace PigRiding.Dev
             t0 = Time.time;
             while (boarborn.Character.InAttack() && Time.time - t0 < 3f) { Ride(rider, Vector3.zero); yield return new WaitForFixedUpdate(); }
             yield return new WaitForSecondsRealtime(0.5f);
-            // Hits entries are read as (target, attacker, damage, push). Here they are filtered by
-            // attacker, at 138 by target.
-            var goreHits = Hits.Where(h => h.Item2 == boarborn.Character).ToList();
-            _report.Add("gore: hits [" + string.Join(", ", goreHits.Select(h => $"{h.Item3:0.0}/push {h.Item4:0}")) + "]");
+            // Here the hits are filtered by attacker; the charge's below are filtered by target.
+            var goreHits = Hits.Where(h => h.Attacker == boarborn.Character).ToList();
+            _report.Add("gore: hits [" + string.Join(", ", goreHits.Select(h => $"{h.Damage:0.0}/push {h.Push:0}")) + "]");
             Check(goreHits.Count > 0, "the gore hits a Neck");
             foreach (var w in dummies)
                 if (w != null) w.m_nview.Destroy();
@@ -143,24 +142,23 @@ namespace PigRiding.Dev
                 attacked |= boarborn.Character.InAttack();
             }
             var charged = Utils.DistanceXZ(start, boarborn.transform.position);
-            var chargeHits = Hits.Where(h => h.Item1 == target).ToList();
-            _report.Add($"charge: ran {charged:0.0} m, top speed {topSpeed:0.0} m/s, hits [{string.Join(", ", chargeHits.Select(h => $"{h.Item3:0.0}/push {h.Item4:0}"))}]");
+            var chargeHits = Hits.Where(h => h.Target == target).ToList();
+            _report.Add($"charge: ran {charged:0.0} m, top speed {topSpeed:0.0} m/s, hits [{string.Join(", ", chargeHits.Select(h => $"{h.Damage:0.0}/push {h.Push:0}"))}]");
             Check(charged > 3f, $"the charge carries the boar forward without keys (must be > 3 m) = {charged:0.0}");
             Check(topSpeed > boarborn.Character.m_runSpeed * 1.2f, $"the charge is faster than a run ({topSpeed:0.0} vs run {boarborn.Character.m_runSpeed})");
             Check(attacked && chargeHits.Count > 0, "the charge ends in a gore on the Neck in its way");
             Check(rider.IsRiding(), "still riding after the charge");
 
             // the charge's gore is a charge attack: 75 % harder, pushing twice as hard
-            var dummy = target;
-            float GoreDamage() => MaxHit(h => h.Item1 == dummy);
+            float GoreDamage() => MaxHit(h => h.Target == target);
             // The plain gore is the one before the charge (goreHits). Hits, cleared before the
             // charge, holds the charge's heavy gore on the target.
             boarborn.m_heavyUntil = 0f;
-            var plainDamage = goreHits.Select(h => h.Item3).DefaultIfEmpty(0f).Max();
-            var plainPush = goreHits.Select(h => h.Item4).DefaultIfEmpty(0f).Max();
+            var plainDamage = goreHits.Select(h => h.Damage).DefaultIfEmpty(0f).Max();
+            var plainPush = goreHits.Select(h => h.Push).DefaultIfEmpty(0f).Max();
             boarborn.m_heavyUntil = Time.time + 1f;
             var heavyDamage = GoreDamage();
-            var heavyPush = Hits.Where(h => h.Item1 == dummy).Select(h => h.Item4).DefaultIfEmpty(0f).Max();
+            var heavyPush = Hits.Where(h => h.Target == target).Select(h => h.Push).DefaultIfEmpty(0f).Max();
             // It is reset to 0 so the charge bonus does not carry into the later scenes.
             boarborn.m_heavyUntil = 0f;
             // The damage must be 1.75 times the plain gore and the push 2 times, e.g. 10 → 17.5
@@ -170,7 +168,7 @@ namespace PigRiding.Dev
             Check(plainPush > 0f && Mathf.Abs(heavyPush / plainPush - 2f) < 0.01f,
                 $"and pushes twice as hard ({plainPush:0} → {heavyPush:0})");
             // Hits was last cleared before the charge, so this covers the charge.
-            Check(!Hits.Any(h => h.Item1 == rider), "the boar never gores its rider");
+            Check(!Hits.Any(h => h.Target == rider), "the boar never gores its rider");
 
             // a ridden boar stands still next to an enemy — no self-defence steering, drift or follow-up
             var before = boarborn.transform.position;
@@ -184,12 +182,12 @@ namespace PigRiding.Dev
                 ownMove = Mathf.Max(ownMove, boarborn.Character.m_moveDir.magnitude);
             }
             var drift = Utils.DistanceXZ(before, boarborn.transform.position);
-            var taken = Hits.Count(h => h.Item1 == boarborn.Character);
+            var taken = Hits.Count(h => h.Target == boarborn.Character);
             // A hit from the enemy can shove the boar, so drift under 1 m is only required when
             // nothing hit it. The boar's own move direction must stay near zero either way.
             Check(ownMove < 0.05f && (drift < 1f || taken > 0),
                 $"a ridden boar stays put next to an enemy (own move {ownMove:0.00}, drift {drift:0.00} m, hits taken {taken})");
-            if (dummy != null) dummy.m_nview.Destroy();
+            if (target != null) target.m_nview.Destroy();
             rider.StopDoodadControl();
             yield return new WaitForSecondsRealtime(0.5f);
 
@@ -258,18 +256,18 @@ namespace PigRiding.Dev
                     closest = Mathf.Min(closest, Utils.DistanceXZ(victim.transform.position, boarborn.transform.position));
                 rampSpeed = Mathf.Max(rampSpeed, new Vector3(boarborn.Character.GetVelocity().x, 0f, boarborn.Character.GetVelocity().z).magnitude);
             }
-            var rammed = Hits.Where(h => h.Item1 == victim).ToList();
+            var rammed = Hits.Where(h => h.Target == victim).ToList();
             // The reach is only reported, to compare with the closest approach. For example, a
             // scale of 1.25 and a radius of 0.5 give 0.9·1.25 + 0.5 + 0.5 = 2.125 m.
             var reach = 0.9f * boarborn.transform.localScale.x + 0.5f + (victim != null ? victim.GetRadius() : 0f);
             _report.Add($"rampage: closest to the Neck {closest:0.00} m (reach {reach:0.00}), Neck now {(victim != null ? victim.transform.position.ToString() : "gone")}");
-            _report.Add($"rampage: top speed {rampSpeed:0.0} m/s, hits on the Neck [{string.Join(", ", rammed.Select(h => $"{h.Item3:0.0}/push {h.Item4:0}"))}]");
+            _report.Add($"rampage: top speed {rampSpeed:0.0} m/s, hits on the Neck [{string.Join(", ", rammed.Select(h => $"{h.Damage:0.0}/push {h.Push:0}"))}]");
             Check(rampSpeed > 11.2f, $"the rampage runs flat out ({rampSpeed:0.0} m/s)");
             // The first hit on the Neck must push at least 100, the mark of a ram rather than a
             // plain gore.
-            Check(rammed.Count >= 1 && rammed[0].Item4 >= 100f, $"it runs down the Neck in its way, hard (hits {rammed.Count})");
+            Check(rammed.Count >= 1 && rammed[0].Push >= 100f, $"it runs down the Neck in its way, hard (hits {rammed.Count})");
             // Exactly one hit may reach that push, so the rampage rams each victim only once.
-            Check(rammed.Count(h => h.Item4 >= 100f) == 1, "and rams each one only once");
+            Check(rammed.Count(h => h.Push >= 100f) == 1, "and rams each one only once");
             Check(!boarborn.RampageRunning && rider.IsRiding(), "the rampage ends by itself, the rider still in the saddle");
             if (victim != null) victim.m_nview.Destroy();
             rider.StopDoodadControl();

@@ -94,7 +94,7 @@ namespace PigRiding.Dev
                 yield return new WaitForSecondsRealtime(2.5f);
 
                 // Row 0 is the plain 0* level-1 boar. Every height ratio below is relative to it.
-                float baseScene = Baked(rows[0].Gear.Character).x;
+                float baseHeight = Baked(rows[0].Gear.Character).x;
                 foreach (var row in rows)
                 {
                     var g = row.Gear.Growth;
@@ -110,7 +110,7 @@ namespace PigRiding.Dev
                     float wantedTotal = GrowRules.Total(
                         row.Level, row.Born, starStep, Cfg.Grow);
                     // The Max guards keep a zero-sized base from dividing by zero.
-                    float bakedRatio = Baked(row.Gear.Character).x / Mathf.Max(0.01f, baseScene);
+                    float bakedRatio = Baked(row.Gear.Character).x / Mathf.Max(0.01f, baseHeight);
                     float spineRatio = SpineScale(row.Gear) / Mathf.Max(0.0001f, SpineScale(rows[0].Gear));
                     _report.Add($"SIZE growth {value} {row.Name}: root {row.Gear.transform.localScale.x:0.000}"
                         + $" visual {effectsScale:0.000} model {modelScale:0.000}"
@@ -219,15 +219,14 @@ namespace PigRiding.Dev
                 float size = boar.Growth.TotalSize;
                 _report.Add($"RIDE {name}: size {size:0.000}");
 
-                var walk3 = boar.transform.position; float t0 = Time.time;
+                var runFrom = boar.transform.position; float t0 = Time.time;
                 while (Time.time - t0 < 2f) { boar.AI.MoveTowards(boar.transform.forward, true); yield return new WaitForFixedUpdate(); }
                 // Distance over the 2 s of running gives m/s.
-                _report.Add($"RIDE {name}: unridden run {Utils.DistanceXZ(walk3, boar.transform.position) / 2f:0.0} m/s, " + Motion(boar));
+                _report.Add($"RIDE {name}: unridden run {Utils.DistanceXZ(runFrom, boar.transform.position) / 2f:0.0} m/s, " + Motion(boar));
                 boar.AI.StopMoving();
                 yield return new WaitForSecondsRealtime(0.5f);
 
-                var walker2 = player.GetComponent<PlayerController>();
-                if (walker2 != null) walker2.enabled = false;
+                if (walker != null) walker.enabled = false;
                 yield return StartCoroutine(Mount(player, boar));
                 Check(player.IsRiding(), $"{name}: mounted (saddle reach {boar.Saddle.m_maxUseRange:0.0} m)");
                 _report.Add($"RIDE {name}: boar body interpolation of its own {boar.OwnInterpolation}, now {boar.Character.m_body.interpolation}");
@@ -235,7 +234,7 @@ namespace PigRiding.Dev
                 // next size is tried.
                 if (!player.IsRiding())
                 {
-                    if (walker2 != null) walker2.enabled = true;
+                    if (walker != null) walker.enabled = true;
                     boar.NView.Destroy(); continue;
                 }
 
@@ -342,7 +341,7 @@ namespace PigRiding.Dev
 
                 // Off, then the player's own controls again.
                 player.StopDoodadControl();
-                if (walker2 != null) walker2.enabled = true;
+                if (walker != null) walker.enabled = true;
                 yield return new WaitForSecondsRealtime(0.5f);
                 boar.NView.Destroy();
                 yield return new WaitForSecondsRealtime(0.5f);

@@ -473,13 +473,13 @@ namespace PigRiding.Dev
       // The previous render target is put back so other rendering is undisturbed.
       RenderTexture old = RenderTexture.active;
       RenderTexture.active = rt;
-      Texture2D czech = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false);
-      czech.ReadPixels(new Rect(0, 0, tex.width, tex.height), 0, 0);
-      czech.Apply();
+      Texture2D readable = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false);
+      readable.ReadPixels(new Rect(0, 0, tex.width, tex.height), 0, 0);
+      readable.Apply();
       RenderTexture.active = old;
       RenderTexture.ReleaseTemporary(rt);
-      File.WriteAllBytes(path, EncodePng(czech));
-      Object.Destroy(czech);
+      File.WriteAllBytes(path, EncodePng(readable));
+      Object.Destroy(readable);
     }
 
     // The image encoder lives in a module the mod does not reference, so it is found at run time.
