@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 namespace PigRiding
 {
     /// <summary>
-    /// Tack recipes, built from the configuration: each cost is "amount name" pairs separated by
+    /// Tack recipes, built from the configuration: each cost is "Item:amount" pairs separated by
     /// commas, and each of the seven qualities names its own crafting station.
     /// </summary>
     public static class Recipes
@@ -190,7 +190,7 @@ namespace PigRiding
             return recipe;
         }
 
-        /// <param name="cost">Resources, "amount name, amount name".</param>
+        /// <param name="cost">Resources, "Item:amount,Item:amount".</param>
         private static List<Piece.Requirement> Costs(ObjectDB db, string cost, out List<string> bad)
         {
             bad = new List<string>();

@@ -28,7 +28,7 @@ namespace PigRiding.Core
 
         public float BornMaxTotal = 5.5f;
 
-        // Apetite.
+        // Appetite.
         public float AppetiteSizePower = 1f;
         public float AppetitePerLevel = 0.03f;
     }

@@ -18,7 +18,7 @@ namespace PigRiding.Gameplay
         /// -1 means nothing has been shown yet, so the first Update with a valid view calls Show
         /// and builds the stats and the look.
         /// </summary>
-        public PigRiding.Core.TackKind ShownKind { get; private set; } = (PigRiding.Core.TackKind)(-1);
+        public TackKind ShownKind { get; private set; } = (TackKind)(-1);
         internal readonly List<HoverBox> Boxes = new List<HoverBox>();
         /// <summary>
         /// -1 makes the first PlaceSeat call place the seat, since a real scale is not within 0.002
@@ -122,8 +122,8 @@ namespace PigRiding.Gameplay
 
             // The game reaches into the Tameable for its own saddle: dismount, detach and throw it away on death. Everything of ours is on our two doodads so that reaching in touches none of it.
             t.m_saddle = Saddle;
-            var sadPiece = Items.Prefab(TackKind.Saddle);
-            if (sadPiece != null) t.m_saddleItem = sadPiece.GetComponent<ItemDrop>();
+            var saddlePrefab = Items.Prefab(TackKind.Saddle);
+            if (saddlePrefab != null) t.m_saddleItem = saddlePrefab.GetComponent<ItemDrop>();
             // OnDeath drops the piece itself, with its quality and crafter. Leaving this on would
             // let the game drop its own saddle item as well.
             t.m_dropSaddleOnDeath = false;

@@ -215,9 +215,9 @@ namespace PigRiding.Gameplay
                 if (gear == null || gear.Kind == TackKind.None || string.IsNullOrEmpty(__result)) return;
                 // the tack goes on its own line right after the name
                 var nl = __result.IndexOf('\n');
-                var crown = "\n" + Lang.T("pr_wears", Lang.Name(gear.Kind, gear.Quality));
+                var wears = "\n" + Lang.T("pr_wears", Lang.Name(gear.Kind, gear.Quality));
                 // A single-line hover has no newline, so the line is appended instead.
-                __result = nl < 0 ? __result + crown : __result.Insert(nl, crown);
+                __result = nl < 0 ? __result + wears : __result.Insert(nl, wears);
             }
         }
 

@@ -315,8 +315,8 @@ namespace PigRiding.Visual
             const float offDir = 92f;
             foreach (int side in new[] { -1, 1 })
             {
-                var cayle = new Vector3[6, 6];
-                var cayleO = new Vector3[6, 6];
+                var skirt = new Vector3[6, 6];
+                var skirtOut = new Vector3[6, 6];
                 for (int i = 0; i < 6; i++)
                 {
                     float z = Mathf.Lerp(-0.19f, 0.09f, i / 5f);
@@ -324,11 +324,11 @@ namespace PigRiding.Visual
                     {
                         float th = side * Mathf.Lerp(56f, 98f, j / 5f);
                         var t = Surf(r, z, th, out var n);
-                        cayle[i, j] = t + n * (fz - 0.004f);
-                        cayleO[i, j] = t + n * (fz + 0.01f);
+                        skirt[i, j] = t + n * (fz - 0.004f);
+                        skirtOut[i, j] = t + n * (fz + 0.01f);
                     }
                 }
-                Slab(b.On("Spine1", m.Leather), cayle, cayleO, 3f);
+                Slab(b.On("Spine1", m.Leather), skirt, skirtOut, 3f);
                 // Steps of -0.16, -0.085, -0.01 and 0.065 give four studs per side.
                 for (float z = -0.16f; z < 0.08f; z += 0.075f)
                 {
