@@ -68,7 +68,7 @@ namespace PigRiding.Dev
         private static ConfigEntry<float> StarGrowthEntry()
         {
             // Null when the plugin or the entry is absent, so callers must handle null.
-            if (!Chainloader.PluginInfos.TryGetValue("zap.starbornbreeding", out var info)) return null;
+            if (!Chainloader.PluginInfos.TryGetValue(PigRidingPlugin.StarbornGuid, out var info)) return null;
             var cfg = info.Instance != null ? info.Instance.Config : null;
             return cfg != null && cfg.TryGetEntry<float>("3 - Size", "StarGrowth", out var entry) ? entry : null;
         }

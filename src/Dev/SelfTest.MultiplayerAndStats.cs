@@ -74,7 +74,7 @@ public partial class SelfTest : MonoBehaviour
 
         // experience from the player reaches wherever the master is.
         float xp0 = g.Growth.Xp;
-        g.NView.InvokeRPC("PR_Xp", 30f);
+        g.NView.InvokeRPC(Keys.RpcXp, 30f);
         float until = Time.realtimeSinceStartup + 6f;
         while (g.Growth.Xp < xp0 + 29f && Time.realtimeSinceStartup < until) yield return null;
         Check(Mathf.Abs(g.Growth.Xp - xp0 - 30f) < 0.01f,

@@ -129,10 +129,10 @@ namespace PigRiding.Gameplay
             t.m_dropSaddleOnDeath = false;
             Character.m_onDeath += OnDeath;
             // These RPC names have to be the same on every instance.
-            NView.Register<ZPackage>("PR_Equip", RPC_Equip);
-            NView.Register<Vector3>("PR_Unequip", RPC_Unequip);
-            NView.Register<ZPackage>("PR_Return", RPC_Return);
-            NView.Register<string>("PR_Message", RPC_Message);
+            NView.Register<ZPackage>(Keys.RpcEquip, RPC_Equip);
+            NView.Register<Vector3>(Keys.RpcUnequip, RPC_Unequip);
+            NView.Register<ZPackage>(Keys.RpcReturn, RPC_Return);
+            NView.Register<string>(Keys.RpcMessage, RPC_Message);
             // OnDestroy removes it again.
             All.Add(this);
         }
@@ -311,10 +311,10 @@ namespace PigRiding.Gameplay
             float seatZ = BoarShape.SeatRest.z;
             // The seat is lifted a little higher over barding: 0.083 instead of 0.071 above the
             // body's rest top at the seat's Z.
-            var clear = TackRules.BardingOf(kind) != Barding.None ? 0.083f : 0.071f;
+            var clear = TackRules.BardingOf(kind) != Barding.None ? BoarShape.SeatOnBarding : BoarShape.SeatOnBack;
             var up = Rig.Rest.TopAt(seatZ) + clear;
             // 55mm along the frame's up.
-            var sink = frame.InverseTransformVector(frame.up.normalized * 0.055f);
+            var sink = frame.InverseTransformVector(frame.up.normalized * BoarShape.RiderLift);
             attach.localPosition = new Vector3(0f, up, seatZ) + sink;
         }
 
@@ -475,7 +475,7 @@ namespace PigRiding.Gameplay
             // The piece leaves the inventory before the request is sent; if the owner refuses,
             // PR_Return gives it back.
             user.GetInventory().RemoveItem(item, 1);
-            NView.InvokeRPC("PR_Equip", pkg);
+            NView.InvokeRPC(Keys.RpcEquip, pkg);
             user.Message(MessageHud.MessageType.Center,
                 Lang.T("pr_msg_on", Tameable.GetHoverName(), Lang.Name(kind, item.m_quality)));
             return true;
@@ -488,7 +488,7 @@ namespace PigRiding.Gameplay
             // back.
             if (!NView.IsOwner())
             {
-                NView.InvokeRPC(sender, "PR_Return", pkg);
+                NView.InvokeRPC(sender, Keys.RpcReturn, pkg);
                 return;
             }
             int kind = pkg.ReadInt();
@@ -503,7 +503,7 @@ namespace PigRiding.Gameplay
                 // The fields were already read, so the package is rewound before it is sent back
                 // for RPC_Return to read from the start.
                 pkg.SetPos(0);
-                NView.InvokeRPC(sender, "PR_Return", pkg);
+                NView.InvokeRPC(sender, Keys.RpcReturn, pkg);
                 return;
             }
 
@@ -564,7 +564,7 @@ namespace PigRiding.Gameplay
                 user.Message(MessageHud.MessageType.Center, Lang.T("pr_msg_bags_open"));
                 return;
             }
-            NView.InvokeRPC("PR_Unequip", user.transform.position);
+            NView.InvokeRPC(Keys.RpcUnequip, user.transform.position);
         }
 
         void RPC_Unequip(long sender, Vector3 userPoint)
@@ -574,7 +574,7 @@ namespace PigRiding.Gameplay
             if (kind == TackKind.None) return;
             if (BagsOpen)
             {
-                NView.InvokeRPC(sender, "PR_Message", "pr_msg_bags_open");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "pr_msg_bags_open");
                 return;
             }
             // The contents are reloaded from the ZDO before they are counted, so items put in on
@@ -582,12 +582,12 @@ namespace PigRiding.Gameplay
             ReloadBags();
             if (TackRules.HasBags(kind) && Bags != null && Bags.GetInventory().NrOfItems() > 0)
             {
-                NView.InvokeRPC(sender, "PR_Message", "pr_msg_bags_full");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "pr_msg_bags_full");
                 return;
             }
             if (HasRider())
             {
-                NView.InvokeRPC(sender, "PR_Message", "pr_msg_ridden");
+                NView.InvokeRPC(sender, Keys.RpcMessage, "pr_msg_ridden");
                 return;
             }
             // Quality and crafter are read before Clear resets them to 1 and empty.
@@ -602,7 +602,7 @@ namespace PigRiding.Gameplay
                 transform.TransformPoint(Tameable.m_dropSaddleOffset), userPoint - transform.position);
             // The "key|token" form is split in RPC_Message into a message key and the name token
             // of the piece.
-            NView.InvokeRPC(sender, "PR_Message", "pr_msg_off|" + Lang.Token(kind));
+            NView.InvokeRPC(sender, Keys.RpcMessage, "pr_msg_off|" + Lang.Token(kind));
         }
 
         void RPC_Message(long sender, string text)

@@ -47,7 +47,7 @@ namespace PigRiding.Gameplay
         /// </summary>
         private static bool StarbornLoaded =>
             _starborn ?? (_starborn = BepInEx.Bootstrap.Chainloader.PluginInfos
-                              .ContainsKey("zap.starbornbreeding")).Value;
+                              .ContainsKey(PigRidingPlugin.StarbornGuid)).Value;
 
         // 1 born, -1 not born, 0 not decided yet.
         public int BornState => NView != null && NView.IsValid()
@@ -153,8 +153,8 @@ namespace PigRiding.Gameplay
             if (body != null) _bristles.Add(body);
 
             // PR_Xp is applied by the owner; PR_News is shown to players nearby.
-            NView.Register<float>("PR_Xp", RPC_Xp);
-            NView.Register<string, int>("PR_News", RPC_News);
+            NView.Register<float>(Keys.RpcXp, RPC_Xp);
+            NView.Register<string, int>(Keys.RpcNews, RPC_News);
 
             // A piglet growing up right now decides here, from its mother's blood.
             if (GrowingBlood != 0 && NView.IsOwner() && BornState == 0)
@@ -370,7 +370,7 @@ namespace PigRiding.Gameplay
             // Current health is rescaled from the old maximum to the new one, so the level-up does
             // not leave the boar relatively more hurt.
             Character.SetHealth(TackRules.ScaleHealth(health, max, Character.GetMaxHealth()));
-            NView.InvokeRPC(ZNetView.Everybody, "PR_News",
+            NView.InvokeRPC(ZNetView.Everybody, Keys.RpcNews,
                 !wasRidable && CanCarry ? "pr_msg_canride" : "pr_msg_levelup", now);
         }
 
@@ -424,7 +424,7 @@ namespace PigRiding.Gameplay
                 if (saddle != null && saddle == gear.Saddle) Player.m_localPlayer.StopDoodadControl();
             }
 
-            NView.InvokeRPC(ZNetView.Everybody, "PR_News", "pr_msg_hibernate", Level);
+            NView.InvokeRPC(ZNetView.Everybody, Keys.RpcNews, "pr_msg_hibernate", Level);
             return true;
         }
 
@@ -442,7 +442,7 @@ namespace PigRiding.Gameplay
             // Wakes with 30% of its maximum health.
             Character.SetHealth(Character.GetMaxHealth() * 0.3f);
             if (anim != null) { anim.SetBool("sleeping", false); anim.SetTrigger("wakeup"); }
-            NView.InvokeRPC(ZNetView.Everybody, "PR_News", "pr_msg_wakes", Level);
+            NView.InvokeRPC(ZNetView.Everybody, Keys.RpcNews, "pr_msg_wakes", Level);
         }
 
         // ---------------------------------------------------------------- patches
@@ -676,7 +676,7 @@ namespace PigRiding.Gameplay
 
                     GrowTuning t = Cfg.Grow;
                     // Sent to the boar's owner, where RPC_Xp checks again and applies it.
-                    g.NView.InvokeRPC("PR_Xp", t.XpPerKill * t.XpScale);
+                    g.NView.InvokeRPC(Keys.RpcXp, t.XpPerKill * t.XpScale);
                 }
                 catch (Exception e) { PigRidingPlugin.Log.LogWarning($"Kill experience: {e.Message}"); }
             }

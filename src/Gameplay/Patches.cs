@@ -345,9 +345,9 @@ namespace PigRiding.Gameplay
                 var mod = gear.Stats.SpeedModifier;
                 // For example, a modifier of -0.2 gives 0.8 times the speed.
                 if (mod != 0f) speed *= 1f + mod; // a pig with no tack reads zero
-                if (gear.ChargeRunning) speed *= 1.6f;
+                if (gear.ChargeRunning) speed *= BoarGear.ChargeSpeed;
                 // Both running at once give 1.6 × 1.6 = 2.56 times the speed.
-                if (gear.RampageRunning) speed *= 1.6f; // multiplicative stack with Charge
+                if (gear.RampageRunning) speed *= BoarGear.RampageSpeed; // multiplicative stack with Charge
 
                 // flat-run boost: a ridden boar running on near-level ground
                 if (gear.IsRidden

@@ -218,13 +218,13 @@ namespace PigRiding.Visual
                     var bone = r.DominantBoneName(v);
                     if (bone == "Neck")
                         return p.y > r.TopAt(p.z) - (bard == Barding.Heavy ? 0.2f : 0.15f)
-                               && p.z < 0.62f; // up to the head joint
+                               && p.z < BoarShape.NeckEnd; // up to the head joint
                     if (bone == "Head" || bone == "Jaw" || bone.Contains("Ear") || bone.Contains("Eye"))
                         return false;
-                    if (p.z < -0.52f || p.z > 0.47f) return false; // tail out; body to the joints
+                    if (p.z < BoarShape.CoatBack || p.z > BoarShape.CoatFront) return false; // tail out; body to the joints
                     // Leg and tail vertices are kept only above 0.8, where they join the body.
                     if (IsLeg(r, v) && p.y < 0.8f) return false;
-                    return p.y > 0.5f;
+                    return p.y > BoarShape.CoatLow;
                 },
             });
         }
@@ -336,11 +336,11 @@ namespace PigRiding.Visual
                     MeshKit.Sphere(b.On("Spine1", m.Metal), sp + n * (fz + 0.03f), 0.011f, 8, 5);
                 }
 
-                const float bz = -0.04f;
+                const float bz = BoarShape.StirrupZ;
                 float bth = side * offDir;
                 var bt = Surf(r, bz, bth, out var bn);
                 var mid = bt + bn * (fz + 0.02f);
-                const float bottom = 0.4f;
+                const float bottom = BoarShape.StirrupBottom;
                 // The strap spans from 0.08 above the fixed bottom height 0.4 up to mid. With
                 // mid.y = 0.9 its centre is 0.69 and its height 0.42; the ring sits at 0.435 and
                 // the tread at 0.395.
@@ -351,7 +351,7 @@ namespace PigRiding.Visual
             }
 
             // Girth: a hoop around the barrel under the seat.
-            Girth(b, "Spine1", 0.08f, fz - 0.01f, m.Strap, m.Metal);
+            Girth(b, "Spine1", BoarShape.GirthZ, fz - 0.01f, m.Strap, m.Metal);
         }
 
         /// <summary>Panniers: one rounded pillow per side, hung off the
@@ -432,7 +432,7 @@ namespace PigRiding.Visual
             var m = b.M;
             // Ten rows run from 0.4 down to about -0.455. With a saddle, rows within 0.05 of the
             // seat band are skipped, and rows within 0.2 of BagZ narrow to ±62° beside the bags.
-            for (float z = 0.4f; z > -0.52f; z -= 0.095f)
+            for (float z = BoarShape.PlatesFront; z > BoarShape.PlatesBack; z -= BoarShape.PlateStep)
             {
                 if (ride && z > SeatBack - 0.05f && z < SeatFront + 0.05f) continue;
                 Lame(b, NearestSpine(r, z), z, 0.055f,
@@ -447,7 +447,7 @@ namespace PigRiding.Visual
             var outF = new Vector3[6, 7];
             for (int i = 0; i < 6; i++)
             {
-                float z = Mathf.Lerp(0.73f, 0.86f, i / 5f);
+                float z = Mathf.Lerp(BoarShape.BrowFrom, BoarShape.BrowTo, i / 5f);
                 float half = Mathf.Lerp(0.085f, 0.05f, i / 5f);
                 for (int j = 0; j < 7; j++)
                 {
@@ -524,7 +524,7 @@ namespace PigRiding.Visual
             var outer = new Vector3[2, 25];
             var inner = new Vector3[2, 25];
             // Hoop centre halfway between the back line and the belly.
-            float centre = (r.TopAt(z) + 0.31f) * 0.5f;
+            float centre = (r.TopAt(z) + BoarShape.Belly) * 0.5f;
             for (int j = 0; j < 2; j++)
             {
                 float zj = z + (j == 0 ? -0.025f : 0.025f);
@@ -539,7 +539,7 @@ namespace PigRiding.Visual
                     {
                         // The fallback ellipse has half-width 0.22 and a half-height of half the
                         // back-to-belly span.
-                        p = c + Vector3.Scale(dir, new Vector3(0.22f, (r.TopAt(z) - 0.31f) * 0.5f, 0f));
+                        p = c + Vector3.Scale(dir, new Vector3(BoarShape.HalfWidth, (r.TopAt(z) - BoarShape.Belly) * 0.5f, 0f));
                         n = dir;
                     }
                     outer[j, i] = p + n * (offset + 0.004f);
@@ -573,7 +573,7 @@ namespace PigRiding.Visual
         /// 90 = flank) toward an axis axisDepth below the top line. The
         /// normal leans toward the ray direction; a miss falls back to an
         /// ellipse around that axis.</summary>
-        private static Vector3 Surf(RestBody r, float z, float thetaDeg, out Vector3 normal, float axisDepth = 0.3f)
+        private static Vector3 Surf(RestBody r, float z, float thetaDeg, out Vector3 normal, float axisDepth = BoarShape.Axis)
         {
             float th = thetaDeg * Mathf.Deg2Rad;
             // Theta is measured from +y towards +x: 0 is straight up, 90 is the +x flank, and
@@ -592,7 +592,7 @@ namespace PigRiding.Visual
             normal = dir;
             // Fallback ellipse with half-width 0.22 and half-height axisDepth, so at theta 0 it
             // lands exactly on the top line.
-            return cast + Vector3.Scale(dir, new Vector3(0.22f, axisDepth, 0f));
+            return cast + Vector3.Scale(dir, new Vector3(BoarShape.HalfWidth, axisDepth, 0f));
         }
 
         /// <summary>Closes two sheets into a slab: both faces, plus one rim
@@ -806,7 +806,7 @@ namespace PigRiding.Visual
                 norms.Add(nrm);
                 // Cylindrical UV: along the body, and around an axis 0.3
                 // below its top line.
-                float ax = r.TopAt(o.z) - 0.3f;
+                float ax = r.TopAt(o.z) - BoarShape.Axis;
                 // v is the angle around the axis in radians times 0.25·UvTiles. Atan2 jumps at ±π
                 // under the belly, so the texture has a seam there.
                 uvs.Add(new Vector2(o.z * s.UvTiles, Mathf.Atan2(o.x, o.y - ax) * 0.25f * s.UvTiles));
