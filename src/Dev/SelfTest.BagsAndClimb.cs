@@ -172,21 +172,21 @@ namespace PigRiding.Dev
             for (int a = 0; a < rampAngles.Length; a++)
             {
                 float slope = rampAngles[a];
-                Vector3 southSide = SlopeNear(origin, slope, out Vector3 faceOf, out float reachedAngle);
-                _report.Add(string.Format("CLIMB slope {0:0.0}° (wanted {1}) at {2}", reachedAngle, slope, southSide));
+                Vector3 slopeFoot = SlopeNear(origin, slope, out Vector3 uphill, out float reachedAngle);
+                _report.Add(string.Format("CLIMB slope {0:0.0}° (wanted {1}) at {2}", reachedAngle, slope, slopeFoot));
                 // The found slope must be within 5° of the wanted one. Wanting 32° and finding 26°
                 // skips this angle with only a report line.
                 if (Mathf.Abs(reachedAngle - slope) > 5f) { _report.Add($"CLIMB: no slope near {slope}°"); continue; }
-                yield return StartCoroutine(GoTo(player, southSide - faceOf * 6f));
-                ClearArea(southSide + faceOf * 8f, 26f);
+                yield return StartCoroutine(GoTo(player, slopeFoot - uphill * 6f));
+                ClearArea(slopeFoot + uphill * 8f, 26f);
 
                 foreach (var (climbName, climbBorn, climbLevel, climbStars) in ClimbBoars)
                 {
-                    BoarGear climber = TameBoar(southSide - faceOf * 3f, 0f, climbBorn, climbLevel, climbStars, Coat.Gold);
+                    BoarGear climber = TameBoar(slopeFoot - uphill * 3f, 0f, climbBorn, climbLevel, climbStars, Coat.Gold);
                     yield return new WaitForSecondsRealtime(1.2f);      // the new boar says hello
                     climber.TryEquip(player, GiveTack(player, TackKind.Saddle, 3));
                     yield return new WaitForSecondsRealtime(0.8f);
-                    yield return StartCoroutine(Place(climber, southSide, faceOf));
+                    yield return StartCoroutine(Place(climber, slopeFoot, uphill));
                     if (driver != null) driver.enabled = false;
                     yield return StartCoroutine(Mount(player, climber));
                     // One more try if the first mount did not take.
@@ -201,7 +201,7 @@ namespace PigRiding.Dev
                     // so they are metres per second of game time.
                     while (Time.time - since < HoldReal)
                     {
-                        player.SetLookDir(faceOf);
+                        player.SetLookDir(uphill);
                         Ride(player, Vector3.forward, true, false, false, false);
                         yield return new WaitForFixedUpdate();
                     }

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace PigRiding.Gameplay
 {
     /// <summary>
-    /// A cheap point test against a box kept in the owner's local space. The ray is taken into
+    /// A cheap ray test against a box kept in the owner's local space. The ray is taken into
     /// that space for the test.
     /// </summary>
     internal sealed class HoverBox
