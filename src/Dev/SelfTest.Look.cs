@@ -94,7 +94,7 @@ namespace PigRiding.Dev
                 "all six tack items are in ObjectDB");
             int recipes = ObjectDB.instance.m_recipes.Count(r => r != null && r.name.StartsWith("Recipe_PigRiding_"));
             // Counted by name prefix, so any recipe named outside that prefix is not counted.
-            Check(recipes == 34, $"recipes registered (must be {34}) = {recipes}");
+            Check(recipes == 34, $"recipes registered (must be 34) = {recipes}");
             foreach (Core.TackKind kind in Items.Kinds)
             {
                 for (int q = 1; q <= 7; q++)

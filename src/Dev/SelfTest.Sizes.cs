@@ -158,8 +158,8 @@ namespace PigRiding.Dev
                 yield return new WaitForSecondsRealtime(0.5f);
             }
 
-            var cam0 = GameCamera.instance;
-            if (cam0 != null) cam0.enabled = true;
+            var gameCamera = GameCamera.instance;
+            if (gameCamera != null) gameCamera.enabled = true;
             var walker = player.GetComponent<PlayerController>();
             // With the controller off, its input can't override the SetControls calls below.
             if (walker != null) walker.enabled = false;
@@ -240,8 +240,8 @@ namespace PigRiding.Dev
 
                 // Back to the player's own camera — it follows the seat
                 // on its own.
-                var cam0b = GameCamera.instance;
-                if (cam0b != null) cam0b.enabled = true;
+                gameCamera = GameCamera.instance;
+                if (gameCamera != null) gameCamera.enabled = true;
                 player.SetLookDir(boar.transform.forward, 0f);
                 player.UpdateEyeRotation();
 

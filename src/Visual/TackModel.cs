@@ -112,13 +112,13 @@ namespace PigRiding.Visual
             var body = rig.Body.transform;
             foreach (var (name, mesh, mats) in b.Shells)
             {
-                var go2 = new GameObject("PigRiding_" + name);
-                go2.layer = layer;
-                go2.transform.SetParent(body.parent, false);
-                go2.transform.localPosition = body.localPosition;
-                go2.transform.localRotation = body.localRotation;
-                go2.transform.localScale = body.localScale;
-                var r = go2.AddComponent<SkinnedMeshRenderer>();
+                var shell = new GameObject("PigRiding_" + name);
+                shell.layer = layer;
+                shell.transform.SetParent(body.parent, false);
+                shell.transform.localPosition = body.localPosition;
+                shell.transform.localRotation = body.localRotation;
+                shell.transform.localScale = body.localScale;
+                var r = shell.AddComponent<SkinnedMeshRenderer>();
                 r.sharedMesh = mesh;
                 r.bones = rig.Body.bones;
                 r.rootBone = rig.Body.rootBone;
@@ -126,7 +126,7 @@ namespace PigRiding.Visual
                 // The body's bounds are reused, so the shells are culled together with the body.
                 r.localBounds = rig.Body.localBounds;
                 r.shadowCastingMode = ShadowCastingMode.On;
-                lp.Add(go2);
+                lp.Add(shell);
             }
             lp.JoinLod(rig.Root);
             return go;
